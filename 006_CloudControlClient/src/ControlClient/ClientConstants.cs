@@ -1,0 +1,7 @@
+namespace Velvarel.Control.Client
+{
+    public static class ClientConstants
+    {
+        public const string InsufficientQuotaMessage = "Insufficient quota";
+    }
+}

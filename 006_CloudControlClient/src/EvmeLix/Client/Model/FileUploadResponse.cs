@@ -1,0 +1,7 @@
+namespace Velvarel.Control.Client.Model
+{
+    public class FileUploadResponse
+    {
+        public ulong FileUploadId { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Velvarel.Core.Serialization;
+
+namespace Velvarel.Control.Client.Model
+{
+	[ModelSerializable]
+	public class ErrorResponse
+	{
+		public int Code { get; set; }
+		public string Message { get; set; }
+		public string Data { get; set; }
+	}
+}

@@ -1,0 +1,8 @@
+using System;
+ 
+namespace Velvarel.Core.Synchronization
+{
+    public class SessionEndingEventArgs : EventArgs
+    {
+    }
+}

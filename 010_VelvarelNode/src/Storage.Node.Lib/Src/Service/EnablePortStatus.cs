@@ -1,0 +1,12 @@
+namespace Velvarel.Storage.Node.Contribution
+{
+    public enum EnablePortStatus
+    {
+        NotStarted,
+        Unknown,
+        InProgress,
+        Conflict,
+        Failed,
+        Success
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Velvarel.Storage.Node.Contribution
+{
+    internal interface IExtendedPortMapper : IPortMapper, IDisposable
+    {
+        INatDeviceProvider DeviceProvider { get; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Velvarel.Node
+{
+    public enum SyncFolderCache
+    {
+        Private,
+        Global
+    }
+}

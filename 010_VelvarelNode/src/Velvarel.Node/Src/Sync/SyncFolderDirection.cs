@@ -1,0 +1,9 @@
+namespace Velvarel.Node
+{
+    public enum SyncFolderDirection
+    {
+        DownloadAndUpload,
+        Download,
+        Upload
+    }
+}

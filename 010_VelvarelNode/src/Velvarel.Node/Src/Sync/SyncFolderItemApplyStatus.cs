@@ -1,0 +1,10 @@
+namespace Velvarel.Node.Sync
+{
+    internal enum SyncFolderItemApplyStatus : byte
+    {
+        Unknown,
+        Committed,
+        Error,
+        Conflict
+    }
+}

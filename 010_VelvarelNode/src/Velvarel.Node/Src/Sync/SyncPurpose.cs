@@ -1,0 +1,9 @@
+namespace Velvarel.Node
+{
+    public enum SyncPurpose
+    {
+        DisasterProtection = 1,
+        InstantRestore,
+        SharingAndCollaboration,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Velvarel.Node.Application
+{
+    public interface IDispatcherService : IDisposable
+    {
+        object Invoke(EventHandler method, object arg, params object[] args);
+    }
+}

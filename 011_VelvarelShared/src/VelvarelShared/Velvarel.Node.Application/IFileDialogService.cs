@@ -1,0 +1,10 @@
+namespace Velvarel.Node.Application
+{
+    public interface IFileDialogService
+    {
+        string Path { get; }
+        string Description { get; set; }
+
+        bool FolderBrowserDialog();
+    }
+}

@@ -1,0 +1,20 @@
+namespace Velvarel.Node.Configuration
+{
+    public interface ICloudFolderMappingSettingsDialogService
+    {
+        string Title
+        {
+            get;
+            set;
+        }
+
+        CloudFolderMappingViewModel CloudFolderMapping
+        {
+            get;
+            set;
+        }
+
+        bool ShowDialog();
+    }
+
+}

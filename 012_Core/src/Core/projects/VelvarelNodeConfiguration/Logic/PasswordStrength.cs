@@ -1,0 +1,11 @@
+namespace Velvarel.Node.Configuration
+{
+    public enum PasswordStrength
+    {
+        Weakest,
+        Weak,
+        Medium,
+        Strong,
+        Strongest
+    }
+}

@@ -1,0 +1,11 @@
+namespace Velvarel
+{
+    public interface IPasswordConfirmationViewModel
+    {
+        string PasswordConfirmation
+        {
+            get;
+            set;
+        }
+    }
+}

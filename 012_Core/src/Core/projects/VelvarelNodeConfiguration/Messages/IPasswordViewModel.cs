@@ -1,0 +1,17 @@
+namespace Velvarel
+{
+    public interface IPasswordViewModel
+    {
+        string Password
+        {
+            get;
+            set;
+        }
+
+        bool ShouldFocus
+        {
+            get;
+            set;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Velvarel.Node.Web.Models
+{
+    public class BandwidthTransferRates
+    {
+        public List<BandwidthTransferRateModel> TransferRates { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Velvarel.Node.Web.Models
+{
+    public enum PortConfigurationResponse
+    {
+        ContributionNotEnabled,
+        Success,
+        Internal,
+        Error
+    }
+}

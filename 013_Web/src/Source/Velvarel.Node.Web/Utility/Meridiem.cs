@@ -1,0 +1,8 @@
+namespace Velvarel.Node.Web.Utility
+{
+    public enum Meridiem
+    {
+        AM,
+        PM
+    }
+}
