@@ -27,7 +27,8 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// Sync node is professional license type; it gets the default setting of file data and exchange backups
         /// </summary>
-        Professional = 1
+        Professional = 1,
+        Desktop = Standard
     }
 
     /// <summary>
@@ -43,7 +44,9 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// The deactivated status.
         /// </summary>
-        Deactivated
+        Deactivated,
+
+        Online = Normal
     }
 
     /// <summary>

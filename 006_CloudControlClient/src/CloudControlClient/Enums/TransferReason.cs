@@ -22,6 +22,11 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// When used with a Client API, forces the Storage Node to decrement the Storage Available counter.
         /// </summary>
-        SeedPlacement = 8        
+        SeedPlacement = 8,
+        Availability = AvailabilityTest,
+        BlockRecovery = PessimisticRecovery,
+        FileRecovery = OptimisticRecovery,
+        VelvarelSharedDataSync = Sync,
+        Disperse = SeedPlacement
     }
 }

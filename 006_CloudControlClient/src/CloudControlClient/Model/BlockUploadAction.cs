@@ -12,6 +12,8 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// The block upload is to be skipped.
         /// </summary>
-        Skip
+        Skip,
+        Rebuild,
+        Create = Upload
     }
 }

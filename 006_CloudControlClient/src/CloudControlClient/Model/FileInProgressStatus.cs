@@ -16,6 +16,7 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// The active transfer failed
         /// </summary>
-        Failed
+        Failed,
+        Uploading = Transferring
     }
 }

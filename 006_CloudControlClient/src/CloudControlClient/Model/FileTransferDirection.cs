@@ -12,6 +12,8 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// The file is being downloaded
         /// </summary>
-        Downloading = 0x02
+        Downloading = 0x02,
+        ToCloud = Uploading,
+        FromCloud = Downloading
     }
 }

@@ -24,6 +24,11 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// For compatibility with old clients, this state will be ignored by new sync clients; however results in a full folder resync 
         /// </summary>
-        Query = 0x04
+        Query = 0x04,
+
+        /// <summary>
+        /// No status reported: a transfer that ended without failing.
+        /// </summary>
+        Unknown = Completed
     }
 }

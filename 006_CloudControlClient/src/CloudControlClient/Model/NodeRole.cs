@@ -16,6 +16,11 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// Node will both sync files for customers in addition to participate in the block transaction economy
         /// </summary>
-        SyncAndContribution
+        SyncAndContribution,
+        Sync = SyncOnly,
+        Contribute = ContributionOnly,
+        ContributeOnly = ContributionOnly,
+        SyncAndContribute = SyncAndContribution,
+        Standard = SyncAndContribution
     }
 }

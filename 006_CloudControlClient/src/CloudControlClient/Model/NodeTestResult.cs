@@ -20,6 +20,12 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// Explicit endpoint is not set
         /// </summary>
-        IPEndPointNotSet = 3
+        IPEndPointNotSet = 3,
+        /// <summary>
+        /// Cloud control could not be asked
+        /// </summary>
+        ServiceFailed = 4,
+        Open = Successful,
+        Working = Successful
     }
 }

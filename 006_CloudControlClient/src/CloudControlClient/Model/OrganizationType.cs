@@ -24,6 +24,13 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// The organization is a reseller
         /// </summary>
-        Distributor = 4
+        Distributor = 4,
+        /// <summary>
+        /// The organization of a user who signed up from a node
+        /// </summary>
+        Consumer = 5,
+        ResidentialRetail = Consumer,
+        manager = Consumer,
+        Partner = Distributor
     }
 }

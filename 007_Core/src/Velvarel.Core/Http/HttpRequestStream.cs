@@ -11,6 +11,8 @@ using Velvarel.Core.IO;
 
 namespace Velvarel.Core.Http
 {
+	using Buffer = System.Buffer;
+
 	/// <summary>
 	/// An HTTP request stream that provides access to the HTTP request body.
 	/// HTTP request headers can be obtained from the HttpRequest object.

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Alphaleonis.Win32.Filesystem;
-using Velvarel.Core.Utils;
 
 namespace Velvarel.Core.FS
 {
@@ -65,7 +64,7 @@ namespace Velvarel.Core.FS
         public static FileStream Open(string path, FileMode mode)
         {
             if (MonoUtil.IsRunningOnMono)
-                return System.IO.File.Open(path, mode);
+                return System.IO.File.Open(path, (System.IO.FileMode)mode);
 
             return Alphaleonis.Win32.Filesystem.File.Open(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode));
         }
@@ -84,7 +83,7 @@ namespace Velvarel.Core.FS
         public static FileStream Open(string path, FileMode mode, FileAccess access)
         {
             if (MonoUtil.IsRunningOnMono)
-                return System.IO.File.Open(path, mode, access);
+                return System.IO.File.Open(path, (System.IO.FileMode)mode, (System.IO.FileAccess)access);
 
             return Alphaleonis.Win32.Filesystem.File.Open(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode), EnumUtil.ToAlphaFileAccess(access));
         }
@@ -105,7 +104,7 @@ namespace Velvarel.Core.FS
         public static FileStream Open(string path, FileMode mode, FileAccess access, FileShare share)
         {
             if (MonoUtil.IsRunningOnMono)
-                return System.IO.File.Open(path, mode, access, share);
+                return System.IO.File.Open(path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, (System.IO.FileShare)share);
 
             return Alphaleonis.Win32.Filesystem.File.Open(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode), EnumUtil.ToAlphaFileAccess(access), EnumUtil.ToAlphaFileShare(share));
         }
@@ -127,9 +126,9 @@ namespace Velvarel.Core.FS
         public static FileStream Open(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize)
         {
             if (MonoUtil.IsRunningOnMono)
-                return new FileStream(path, mode, access, share, bufferSize);
+                return new FileStream(path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, (System.IO.FileShare)share, bufferSize);
             else
-                return Alphaleonis.Win32.Filesystem.File.Create(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode), EnumUtil.ToAlphaFileAccess(access), EnumUtil.ToAlphaFileShare(share), Alphaleonis.Win32.Filesystem.FileOptions.None, null, bufferSize);
+                return Alphaleonis.Win32.Filesystem.File.Open(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode), EnumUtil.ToAlphaFileAccess(access), EnumUtil.ToAlphaFileShare(share), bufferSize, System.IO.FileOptions.None);
         }
 
         /// <summary>
@@ -150,9 +149,9 @@ namespace Velvarel.Core.FS
         public static FileStream Open(string path, FileMode mode, FileAccess access, FileShare share, int bufferSize, FileOptions options)
         {
             if (MonoUtil.IsRunningOnMono)
-                return new FileStream(path, mode, access, share, bufferSize, (System.IO.FileOptions)options);
+                return new FileStream(path, (System.IO.FileMode)mode, (System.IO.FileAccess)access, (System.IO.FileShare)share, bufferSize, (System.IO.FileOptions)options);
             else
-                return Alphaleonis.Win32.Filesystem.File.Create(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode), EnumUtil.ToAlphaFileAccess(access), EnumUtil.ToAlphaFileShare(share), options, null, bufferSize);
+                return Alphaleonis.Win32.Filesystem.File.Open(PathUtil.GetLongPathIfNeeded(path), EnumUtil.ToAlphaFileMode(mode), EnumUtil.ToAlphaFileAccess(access), EnumUtil.ToAlphaFileShare(share), bufferSize, (System.IO.FileOptions)options);
         }
 
         /// <summary>

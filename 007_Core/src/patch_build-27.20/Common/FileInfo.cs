@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Alphaleonis.Win32.Filesystem;
-using Velvarel.Core.Utils;
 
 namespace Velvarel.Core.FS
 {
@@ -321,7 +320,7 @@ namespace Velvarel.Core.FS
                 if (MonoUtil.IsRunningOnMono)
                     return ((System.IO.FileInfo)instance).DirectoryName;
                 else
-                    return ((Alphaleonis.Win32.Filesystem.FileSystemInfo)((Alphaleonis.Win32.Filesystem.FileInfo)instance)).DirectoryName;
+                    return ((Alphaleonis.Win32.Filesystem.FileInfo)instance).DirectoryName;
             }
         }
 

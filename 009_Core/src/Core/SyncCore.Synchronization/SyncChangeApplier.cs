@@ -15,7 +15,20 @@ namespace Velvarel.Core.Synchronization
         SaveTombstone,
         ReplaceWithTombstone,
         RenameTargetFileAndCreate,
-        RenameSourceFileAndCreate
+        RenameSourceFileAndCreate,
+
+        // the names the local change applier uses
+        NoChange = Ignore,
+        Created = Create,
+        Updated = Update,
+        Deleted = DeleteAndSaveTombstone,
+        NameAndVersionAlreadyApplied = SaveTombstone,
+        DeleteAlreadyApplied = ReplaceWithTombstone,
+        NameCollidedWithDelete = Replace,
+        NameCollidedWithUpdate = RenameTargetFileAndCreate,
+        VersionCollidedWithUpdate = RenameSourceFileAndCreate,
+        NoContentChange = ReplaceMetadata,
+        Conflict = SaveConflict
     }
 
     public static class SyncChangeApplier

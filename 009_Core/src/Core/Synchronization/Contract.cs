@@ -24,12 +24,14 @@ namespace Velvarel.Core.Synchronization
         /// It is NOT guaranteed to have no data loss if the FileLoader implementation does not guarantee no data loss.
         /// </summary>
         RenameSourceFiles = 3,
+
+        RemoteWins = Overwrite,
     }
 
     public enum SyncDirection
     {
-        LeftToRight,
-        RightToLeft,
+        Upload,
+        Download,
         Both
     }
 
@@ -38,42 +40,43 @@ namespace Velvarel.Core.Synchronization
     /// </summary>
     public enum SyncState
     {
-        Ready,
-        SyncingLeftToRight,
-        SyncingRightToLeft,
-        Canceling,
-        Canceled
+        Idle,
+        Uploading,
+        Downloading,
+        Cancelling,
+        Cancelled
     }
 
     /// <summary>
     /// Reason why a synchronization process terminated. When in retry loops, we assume
     /// that the process will not be retried indefinitely when the reason is any value 
-    /// other than Unspecified or UserRequest.
+    /// other than None or ServiceStop.
     /// </summary>
     public enum SyncTerminationReason 
     {
-        Unspecified, // either the sync has not been canceled forcibly or a reason has not be specified
+        None, // either the sync has not been canceled forcibly or a reason has not be specified
         NotTerminated, // the sync has not been cancelled and will either run indefinitely or will terminate on its own (i.e. only hitting the end of the file tree ends a sync cycle)
-        UserRequest, // the user requested the termination (i.e. signed out or uninstalled)
+        ServiceStop, // the user requested the termination (i.e. signed out or uninstalled)
         TransferErrorThreshold, // file corruption error count has been exceeded
-        ServerErrorThreshold, // catastrophic error count for a particular command has been exceeded
-        Unauthorized, // this client was unable to generate valid authentication headers for a cloud service request (i.e. their security token has become stale and is unable to refresh)
-        InsufficientQuota, // insufficient quota, whether at dss or meta data layer
+        CloudControlUnavailable, // catastrophic error count for a particular command has been exceeded
+        CloudOperationRejected, // this client was unable to generate valid authentication headers for a cloud service request (i.e. their security token has become stale and is unable to refresh)
+        InsufficientCloudSpace, // insufficient quota, whether at dss or meta data layer
         UnhandledException, // an unexpected exception was thrown by a background action
         PipelineHangDetected, // a pipeline component has become unresponsive
-        CorruptMetadata // local metadata is corrupt
+        CloudIndexCorrupted, // local metadata is corrupt
+        Continue = None // nothing calls for ending the sync
     }
 
     public enum SkipReason : int
     {
         Unknown = 0,
-        OtherError = 1,
-        TransferError = 2,  // local connection error or portal error contacting the storage service
-        SourceChanged = 3,  // unexpected change on src file, such as file is locked, modified, renamed or deleted
-        TargetChanged = 4,  // unexpected change on target file, such as file modified or renamed
-        AlreadyApplied = 5, // the changes have already been applied, nothing to do
+        UnknownError = 1,
+        IOError = 2,  // local connection error or portal error contacting the storage service
+        ChangedOnSource = 3,  // unexpected change on src file, such as file is locked, modified, renamed or deleted
+        ChangedOnTarget = 4,  // unexpected change on target file, such as file modified or renamed
+        ChangeAlreadyApplied = 5, // the changes have already been applied, nothing to do
         Cancelled = 6,      // cancelled 
-        PathInvalid = 7,    // invalid name/path for local file system (i.e. leading/trailing spaces, reserved chars, etc)
+        InvalidItem = 7,    // invalid name/path for local file system (i.e. leading/trailing spaces, reserved chars, etc)
         InsufficientQuota = 8, // insufficient quota, whether at dss or meta data layer
     }
 

@@ -92,7 +92,7 @@ namespace Velvarel.Core.Synchronization
         /// <summary>
         /// Create a new sync summary that is the subset of "this" with item ids matching the given range
         /// </summary>
-        public SyncSummary Project(ItemId startingId, ItemId endingId, bool endingRangeClosed = true)
+        public SyncSummary Project(ItemId startingId, ItemId endingId, bool isInclusiveUpperBound = true)
         {
             var projectedRanges = new RangeMap<ItemId, VersionVector>() { { ItemId.MinValue, new VersionVector() } }; // initialize with an unsupported sync value
 
@@ -107,7 +107,7 @@ namespace Velvarel.Core.Synchronization
             }
 
             // in the case where we're counting from the true beginning (1) or we're up to the end (because of closed end range), there's no extra end range to use
-            var endingRange = endingRangeClosed ? endingId.IncrementByOne() : endingId;
+            var endingRange = isInclusiveUpperBound ? endingId.IncrementByOne() : endingId;
 
             if (endingRange != ItemId.MaxValue)
                 projectedRanges[endingRange] = new VersionVector();

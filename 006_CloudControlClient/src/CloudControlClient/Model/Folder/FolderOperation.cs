@@ -16,6 +16,8 @@ namespace Velvarel.Control.Client.Model
         /// <summary>
         /// Read and write permissions - shared or available for sync operations
         /// </summary>
-        ReadWrite
+        ReadWrite,
+        ReadOnly = Read,
+        Write = ReadWrite
     }
 }

@@ -174,9 +174,9 @@ namespace Velvarel.Core.FS
                 return System.IO.Directory.GetDirectories(path, searchPattern, searchOption);
             }
 
-            var exceptionsToIgnore = new List<Type>() { typeof(UnauthorizedAccessException) };
-            return Alphaleonis.Win32.Filesystem.Directory.GetFullFileSystemEntries(
-                null, PathUtil.GetLongPathIfNeeded(path), searchPattern, searchOption, true, null, exceptionsToIgnore).Select(x => x.FullPath);
+            var options = DirectoryEnumerationOptions.Folders | DirectoryEnumerationOptions.ContinueOnException | (searchOption == System.IO.SearchOption.AllDirectories ? DirectoryEnumerationOptions.Recursive : DirectoryEnumerationOptions.None);
+            return Alphaleonis.Win32.Filesystem.Directory.EnumerateDirectories(
+                PathUtil.GetLongPathIfNeeded(path), searchPattern, options);
         }
 
         public static string[] GetDirectories(string path, string searchPattern = "*", System.IO.SearchOption searchOption = System.IO.SearchOption.TopDirectoryOnly)
@@ -196,9 +196,9 @@ namespace Velvarel.Core.FS
                 return System.IO.Directory.GetFiles(path, searchPattern, searchOption);
             }
 
-            var exceptionsToIgnore = new List<Type>() { typeof(UnauthorizedAccessException) };
-            return Alphaleonis.Win32.Filesystem.Directory.GetFullFileSystemEntries(
-                null, PathUtil.GetLongPathIfNeeded(path), searchPattern, searchOption, false, null, exceptionsToIgnore).Where(x => x.IsFile).Select(x => x.FullPath);
+            var options = DirectoryEnumerationOptions.Files | DirectoryEnumerationOptions.ContinueOnException | (searchOption == System.IO.SearchOption.AllDirectories ? DirectoryEnumerationOptions.Recursive : DirectoryEnumerationOptions.None);
+            return Alphaleonis.Win32.Filesystem.Directory.EnumerateFiles(
+                PathUtil.GetLongPathIfNeeded(path), searchPattern, options);
         }
 
         public static string[] GetFiles(string path, string searchPattern = "*", System.IO.SearchOption searchOption = System.IO.SearchOption.TopDirectoryOnly)

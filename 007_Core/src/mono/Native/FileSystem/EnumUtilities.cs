@@ -5,43 +5,43 @@ namespace Velvarel.Core.FS
 {
 	static class EnumUtil
 	{
-		public static global::Alphaleonis.Win32.Filesystem.FileMode ToAlphaFileMode(FileMode mode)
+		public static System.IO.FileMode ToAlphaFileMode(FileMode mode)
 		{
 			switch(mode)
 			{
 				case FileMode.Append:
 					throw new NotSupportedException("FileMode.Append not supported by AlphaFS");
 				case FileMode.Create:
-					return global::Alphaleonis.Win32.Filesystem.FileMode.Create;
+					return System.IO.FileMode.Create;
 				case FileMode.CreateNew:
-					return global::Alphaleonis.Win32.Filesystem.FileMode.CreateNew;
+					return System.IO.FileMode.CreateNew;
 				case FileMode.Open:
-					return global::Alphaleonis.Win32.Filesystem.FileMode.Open;
+					return System.IO.FileMode.Open;
 				case FileMode.OpenOrCreate:
-					return global::Alphaleonis.Win32.Filesystem.FileMode.OpenOrCreate;
+					return System.IO.FileMode.OpenOrCreate;
 				case FileMode.Truncate:
-					return global::Alphaleonis.Win32.Filesystem.FileMode.Truncate;
+					return System.IO.FileMode.Truncate;
 				default:
 					throw new ArgumentException();
 			}
 		}
 
-		public static global::Alphaleonis.Win32.Filesystem.FileAccess ToAlphaFileAccess(FileAccess access)
+		public static System.IO.FileAccess ToAlphaFileAccess(FileAccess access)
 		{
 			switch (access)
 			{
 				case FileAccess.Read:
-					return global::Alphaleonis.Win32.Filesystem.FileAccess.Read;
+					return System.IO.FileAccess.Read;
 				case FileAccess.Write:
-					return global::Alphaleonis.Win32.Filesystem.FileAccess.Write;
+					return System.IO.FileAccess.Write;
 				case FileAccess.ReadWrite:
-					return global::Alphaleonis.Win32.Filesystem.FileAccess.ReadWrite;
+					return System.IO.FileAccess.ReadWrite;
 				default:
 					throw new ArgumentException();
 			}
 		}
 
-		public static global::Alphaleonis.Win32.Filesystem.FileShare ToAlphaFileShare(FileShare share)
+		public static System.IO.FileShare ToAlphaFileShare(FileShare share)
 		{
 			if ((share & FileShare.Inheritable) == FileShare.Inheritable)
 			{
@@ -50,24 +50,24 @@ namespace Velvarel.Core.FS
 
 			if(share == FileShare.None)
 			{
-				return global::Alphaleonis.Win32.Filesystem.FileShare.None;
+				return System.IO.FileShare.None;
 			}
 
-			global::Alphaleonis.Win32.Filesystem.FileShare fileShare = global::Alphaleonis.Win32.Filesystem.FileShare.None;
+			System.IO.FileShare fileShare = System.IO.FileShare.None;
 
 			if ((share & FileShare.Read) == FileShare.Read)
 			{
-				fileShare |= global::Alphaleonis.Win32.Filesystem.FileShare.Read;
+				fileShare |= System.IO.FileShare.Read;
 			}
 
 			if ((share & FileShare.Write) == FileShare.Write)
 			{
-				fileShare |= global::Alphaleonis.Win32.Filesystem.FileShare.Write;
+				fileShare |= System.IO.FileShare.Write;
 			}
 
 			if ((share & FileShare.Delete) == FileShare.Delete)
 			{
-				fileShare |= global::Alphaleonis.Win32.Filesystem.FileShare.Delete;
+				fileShare |= System.IO.FileShare.Delete;
 			}
 
 			return fileShare;

@@ -23,7 +23,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                     yield break;
                 }
 
-                if (recoveryJob.CurrentUploadState != UploadState.Open)
+                if (recoveryJob.CurrentUploadState != FileUploadState.Waiting)
                 {
                     Log.DebugFormat("file '{0}' in state {1}, not waiting", recoveryJob.Id.FilePath, recoveryJob.CurrentUploadState);
                     continue;

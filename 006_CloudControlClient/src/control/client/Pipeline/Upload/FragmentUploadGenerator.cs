@@ -4,13 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using Velvarel.Control.Client.Common;
-using Velvarel.Control.Client.Config;
 using Velvarel.Control.Client.Model;
-using Velvarel.Control.Client.Recovery;
-using Velvarel.Control.Client.Statistics;
-using Velvarel.Control.Client.Storage;
-using Velvarel.Control.Shared;
 using Velvarel.Core;
 using Velvarel.Core.Asynchronous;
 using Velvarel.Core.Diagnostics.Metrics;
@@ -39,7 +33,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                     break;
                 }
 
-                if (localFileJob.CurrentUploadState != OperationState.Waiting)
+                if (localFileJob.CurrentUploadState != FileUploadState.Waiting)
                 {
                     Log.DebugFormat(
                         "file '{0}' in state {1}, expected Waiting",
@@ -67,7 +61,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
 
                 if (nextEvent != null)
                 {
-                    yield return nextEvent.BeginDispatch(outer.Callback); 
+                    yield return nextEvent.BeginDispatch(outer.Callback, null); 
                     nextEvent.EndDispatch(outer.DequeueAsyncResult());
                 }
             }
@@ -96,7 +90,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                             continue;
                         }
 
-                        yield return nextEvent.BeginDispatch(outer.Callback);
+                        yield return nextEvent.BeginDispatch(outer.Callback, null);
                         nextEvent.EndDispatch(outer.DequeueAsyncResult());
                     }
 
@@ -122,7 +116,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                     continue;
                 }
 
-                yield return nextEvent.BeginDispatch(outer.Callback);
+                yield return nextEvent.BeginDispatch(outer.Callback, null);
                 nextEvent.EndDispatch(outer.DequeueAsyncResult());
             }
         }

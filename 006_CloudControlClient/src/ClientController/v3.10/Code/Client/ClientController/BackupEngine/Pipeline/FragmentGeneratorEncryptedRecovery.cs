@@ -9,7 +9,7 @@ using Velvarel.Core;
 using Velvarel.Core.Asynchronous;
 using Velvarel.Core.Seda;
 using Velvarel.Core.Synchronization;
-using IDeferredEvent = Velvarel.Core.Synchronization.IDeferredEvent;
+using IDeferredEvent = Velvarel.Control.Client.Pipeline.IDeferredEvent;
 
 namespace Velvarel.Control.Client.Pipeline
 {

@@ -1,0 +1,8 @@
+namespace Velvarel.Core.Http
+{
+	public enum HttpServerErrorCode
+	{
+		ConnectionClosed,
+		Timeout
+	}
+}

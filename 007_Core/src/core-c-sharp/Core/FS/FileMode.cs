@@ -1,0 +1,15 @@
+namespace Velvarel.Core.FS
+{
+    /// <summary>
+    /// How to open a file; values match <see cref="System.IO.FileMode"/>.
+    /// </summary>
+    public enum FileMode
+    {
+        CreateNew = 1,
+        Create = 2,
+        Open = 3,
+        OpenOrCreate = 4,
+        Truncate = 5,
+        Append = 6
+    }
+}
