@@ -433,7 +433,7 @@ namespace Velvarel.Core
         /// <param name="text">The text.</param>
         /// <param name="wrapSize">Size of the wrap.</param>
         /// <returns>Hashed and wrapped string.</returns>
-        public static byte[] HashAndWrap(string text, uint wrapSize)
+        public static byte[] HashAndWrap(this string text, uint wrapSize)
         {
             return WrapWithXor(CryptoUtil.GetChecksumSHA1(StringBytes(text)), wrapSize);
         }

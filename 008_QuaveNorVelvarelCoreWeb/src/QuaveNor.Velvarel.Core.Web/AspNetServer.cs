@@ -52,7 +52,8 @@ namespace Velvarel.Core.Web
         public override void Stop()
         {
             lock (applicationManager)
-                applicationManager.ShutdownApplication(prefix);
+                if (applicationManager.GetObject(prefix, typeof(AspNetApplication)) != null)
+                    applicationManager.ShutdownApplication(prefix);
             base.Stop();
             log.InfoFormat("ASP.NET server stopped listening on {0}.", prefix);
         }

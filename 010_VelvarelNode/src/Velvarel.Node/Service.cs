@@ -25,12 +25,12 @@ namespace Velvarel.Node.Api
             /// <summary>
             /// Add a rule that allows a port.
             /// </summary>
-            Add,
+            Allow,
 
             /// <summary>
             /// Remove a rule that allows a port.
             /// </summary>
-            Remove
+            Deny
         }
 
         #endregion

@@ -44,6 +44,7 @@ namespace Velvarel.Node.Web
 			string assemblyPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 			log4net.GlobalContext.Properties["LogFilePath"] = Path.Combine(assemblyPath, Path.Combine("logs", "raltazo.log"));
+			log4net.GlobalContext.Properties["LogConfigFilePath"] = Path.Combine(assemblyPath, "raltazo.log.config");
 			XmlConfigurator.ConfigureAndWatch(new System.IO.FileInfo(Path.Combine(assemblyPath, "raltazo.log.config")));
 		}
 	}

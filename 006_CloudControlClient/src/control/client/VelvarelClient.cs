@@ -418,7 +418,7 @@ namespace Velvarel.Control.Client
         public Folder CreateFolder(string folderName, ushort maxFileAgeInDays = 15, ushort maxFileVersions = 1)
         {
             var folder = new Folder() { Name = folderName, MaximumFileAgeInDays = maxFileAgeInDays, MaximumFileVersions = maxFileVersions };
-            return this.cloudClient.EndCreateFolder(this.cloudClient.BeginCreateFolder(folder));
+            return this.cloudClient.EndCreateFolder(this.cloudClient.BeginCreateFolder(folder, null, null, null));
         }
 
         /// <summary>
@@ -427,7 +427,7 @@ namespace Velvarel.Control.Client
         /// <param name="folderId">The id of the remote folder to delete.</param>
         public void DeleteFolder(ulong folderId)
         {
-            this.cloudClient.EndDeleteFolder(this.cloudClient.BeginDeleteFolder(folderId));
+            this.cloudClient.EndDeleteFolder(this.cloudClient.BeginDeleteFolder(folderId, null, null, null));
         }
 
         /// <summary>
@@ -437,7 +437,7 @@ namespace Velvarel.Control.Client
         /// <returns>The folder's metadata.</returns>
         public Folder GetFolder(ulong folderId)
         {
-            return this.cloudClient.EndRetrieveFolder(this.cloudClient.BeginRetrieveFolder(folderId));
+            return this.cloudClient.EndRetrieveFolder(this.cloudClient.BeginRetrieveFolder(folderId, null, null, null));
         }
 
         /// <summary>
@@ -525,7 +525,7 @@ namespace Velvarel.Control.Client
             try
             {
                 var metadata = this.cloudClient.EndGetItemMetadata(
-                    this.cloudClient.BeginGetItemMetadata(folderId, relativePath, false, false, false));
+                    this.cloudClient.BeginGetItemMetadata(folderId, relativePath, false, false, false, null, null));
                 return metadata != null && metadata.IsSubFolder;
             }
             catch (RestfulException e)
@@ -602,7 +602,7 @@ namespace Velvarel.Control.Client
         /// <returns>The item metadata for all items matching the search.</returns>
         public IList<ItemMetadata> SearchItems(ulong folderId, string relativePath, string query)
         {
-            var response = this.cloudClient.EndSearchItems(this.cloudClient.BeginSearchItems(folderId, relativePath, query, 1, 100));
+            var response = this.cloudClient.EndSearchItems(this.cloudClient.BeginSearchItems(folderId, relativePath, query, 1, 100, null, null));
             if (response != null && response.Entry != null)
             {
                 return response.Entry;
@@ -658,7 +658,7 @@ namespace Velvarel.Control.Client
             try
             {
                 var metadata = this.cloudClient.EndGetItemMetadata(
-                    this.cloudClient.BeginGetItemMetadata(folderId, relativePath, false, false, false));
+                    this.cloudClient.BeginGetItemMetadata(folderId, relativePath, false, false, false, null, null));
                 return metadata != null && !metadata.IsSubFolder;
             }
             catch (RestfulException e)
@@ -683,7 +683,7 @@ namespace Velvarel.Control.Client
         /// <returns>Returns the item metadata for the copied file.</returns>
         public ItemMetadata CopyFile(ulong folderId, string sourceRelativePath, string targetRelativePath)
         {
-            return this.cloudClient.EndCopyFile(this.cloudClient.BeginCopyFile(folderId, sourceRelativePath, targetRelativePath));
+            return this.cloudClient.EndCopyFile(this.cloudClient.BeginCopyFile(folderId, sourceRelativePath, targetRelativePath, null, null));
         }
 
         /// <summary>
@@ -722,7 +722,7 @@ namespace Velvarel.Control.Client
         /// <returns>Returns the item metadata for the moved file.</returns>
         public ItemMetadata MoveFile(ulong folderId, string sourceRelativePath, string targetRelativePath)
         {
-            return this.cloudClient.EndMoveFile(this.cloudClient.BeginMoveFile(folderId, sourceRelativePath, targetRelativePath));
+            return this.cloudClient.EndMoveFile(this.cloudClient.BeginMoveFile(folderId, sourceRelativePath, targetRelativePath, null, null));
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Velvarel.Core.Seda
     /// events have registered.
     /// </summary>
     /// <typeparam name="T">the type of event handled</typeparam>
-    public abstract class CancelingStageAsyncEventHandler<T> : StageAsyncEventHandler<T>
+    public abstract class CancelingStageAsyncEventHandler<T> : StageAsyncEventHandler<T>, IDisposable
         where T : Event
     {
         private readonly Dictionary<object, Action> registrations = new Dictionary<object, Action>();
@@ -35,6 +35,12 @@ namespace Velvarel.Core.Seda
                 cancel();
             }
             base.Cancel();
+        }
+
+        /// <summary>Cancels what the handler's events have registered.</summary>
+        public void Dispose()
+        {
+            Cancel();
         }
 
         protected CancellationScope<Stream> RegisterStream(Stream stream)

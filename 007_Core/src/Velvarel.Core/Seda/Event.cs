@@ -16,6 +16,9 @@ namespace Velvarel.Core.Seda
         /// </summary>
         public object CancelToken { get; protected set; }
 
+        /// <summary>The bytes this event carries (a file's, block's or fragment's size).</summary>
+        public long Size { get; protected set; }
+
         /// <summary>True while the event handler has the event.</summary>
         public bool IsHandling { get; private set; }
 

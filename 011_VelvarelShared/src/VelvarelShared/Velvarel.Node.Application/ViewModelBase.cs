@@ -13,7 +13,10 @@ namespace Velvarel.Node.Application
     {
         None,
         Forward,
-        Backward
+        Backward,
+        Initializing = None,
+        Next = Forward,
+        Back = Backward
     }
 
     public delegate void StatusUpdate(string message);
@@ -23,14 +26,21 @@ namespace Velvarel.Node.Application
         None,
         CreateNew,
         UseExisting,
-        ForceSelect
+        ForceSelect,
+        Ignore = None,
+        Keep = None,
+        Create = CreateNew,
+        Reuse = UseExisting
     };
 
     public enum InstallType
     {
         Create,
         Restore,
-        Reconfigure
+        Reconfigure,
+        Clean = Create,
+        Migrate = Reconfigure,
+        SyncExisting = Reconfigure
     }
 
     [Flags]
@@ -39,6 +49,18 @@ namespace Velvarel.Node.Application
         None = 0,
         Sync = 1,
         Storage = 2,
-        All = Sync | Storage
+        All = Sync | Storage,
+        // CloudMigration is never set by this build
+        CloudMigration = 4,
+        SyncNode = Sync,
+        Backup = Sync,
+        BackupEnabled = Sync,
+        Host = Sync,
+        InvisiblePowerSeeder = Sync,
+        StorageNode = Storage,
+        Contribution = Storage,
+        Contribute = Storage,
+        Both = All,
+        Symmetric = All
     };
 }

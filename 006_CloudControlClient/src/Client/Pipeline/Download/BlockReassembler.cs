@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Velvarel.Control.Client.Encoder;
-using Velvarel.Control.Client.Xfer;
 using Velvarel.Core;
 using Velvarel.Core.Asynchronous;
 using Velvarel.Core.IO;

@@ -745,7 +745,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
         {
             var job = new FragmentUploadJob(this, fragmentNumber, fragmentType, fragmentSize, this.fragmentCache);
 
-            if (job.CurrentState == FragmentUploadJob.State.Pending)
+            if (job.CurrentState == FragmentUploadJob.State.Generating)
             {
                 this.pendingFragments.Add(job.FragmentNumber, job);
             }

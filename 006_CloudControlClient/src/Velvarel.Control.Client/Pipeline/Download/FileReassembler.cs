@@ -76,7 +76,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
         {
             using (SHA1 fileHash = CryptoUtil.CreateSHA1ForLargeBuffers())
             {
-                List<BlockDownloadJob> blockJobs = new List<BlockDownloadJob>(fileJob.Blocks);
+                List<BlockDownloadJob> blockJobs = fileJob.DownloadedBlocks ?? new List<BlockDownloadJob>();
 
                 // the fragments are sorted within the blocks; not sorted amongst blocks:
                 //          block #0:   fragments 1 thru 4, hold data; fragments 5 and 6 hold redundancy
@@ -91,8 +91,8 @@ namespace Velvarel.Control.Client.Pipeline.Download
 
                 blockJobs.Sort(blockComparison);
 
-                string destinationFilePath = fileJob.LocalFilePath;
-                string tempFilePath = fileJob.TempFilePath;
+                string tempFileName = FS.Path.GetRandomFileName();
+                string tempFilePath = FS.Path.Combine(fileJob.TempFolder, tempFileName);
                 using (FileStream tempFileLocalStream = new FileStream(tempFilePath, FileMode.CreateNew,
                                                                        System.IO.FileAccess.Write, System.IO.FileShare.None,
                                                                        64 * 1024, /*useAsync*/ false))
@@ -102,34 +102,15 @@ namespace Velvarel.Control.Client.Pipeline.Download
                 {
                     foreach (var blockJob in blockJobs)
                     {
-                        byte[] plainBlock = null;
-                        try
-                        {
-                            plainBlock = blockJob.GetPlainBlock(fileJob.Key, fileJob.IV, false);
-                        }
-                        catch (Exception ex)
-                        {
-                            if (ex.IsFatal())
-                            {
-                                throw;
-                            }
-
-                            log.WarnFormat("GetPlainBlock [{0}:{1}] failed. Error: {2}",
-                                           blockJob.ParentJob.ShortName, blockJob.BlockNumber, ex.Message);
-                            throw;
-                        }
+                        // the block cache holds each block already decoded and decrypted by the block reassembler
+                        Stream blockDataStream = FS.File.Open(blockJob.StoredPath, FS.FileMode.Open, FS.FileAccess.Read);
 
                         if (log.IsDebugEnabled)
                         {
-                            log.DebugFormat("GetPlainBlock [{0}:{1}] succeeded: {2:#,#} bytes.",
-                                            blockJob.ParentJob.ShortName, blockJob.BlockNumber, plainBlock.Length);
+                            log.DebugFormat("reassembling block [{0}]: {1:#,#} bytes.", blockJob.FullName, blockDataStream.Length);
                         }
 
-                        FS.Stream blockDataStream = new GreenHavenStream(plainBlock, FS.FileAccess.Read);
-
-                        using (MonitoredReadStream monitoredReadStream = new MonitoredReadStream(blockDataStream,
-                                                                                                 fileJob.BytesReassembled, true))
-                        using (var throttledStream = RateLimitedStage.CreateThrottledStream(monitoredReadStream, false))
+                        using (var throttledStream = RateLimitedStage.CreateThrottledStream(blockDataStream, true))
                         {
                             yield return Async<long>.BeginExecute(x => throttledStream.CopyToAsync(x, tempFileHashStream), outer, null);
                             try
@@ -159,7 +140,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
                     }
                 }
 
-                outer.End(tempFilePath);
+                outer.Return = tempFileName;
             }
         }
     }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using log4net;
 using Velvarel.Core;
-using Velvarel.Control.Client.Proxies;
 using Velvarel.Core.Asynchronous;
 using Velvarel.Core.Seda;
 using Velvarel.Core.Exceptions;
@@ -32,7 +31,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
                     break;
                 }
 
-                if (localFragJob.CurrentState != FragmentDownloadJob.State.Requested)
+                if (localFragJob.CurrentState != FragmentDownloadJob.State.Downloading)
                 {
                     if (log.IsDebugEnabled)
                     {
@@ -177,8 +176,6 @@ namespace Velvarel.Control.Client.Pipeline.Download
                     }
                 }
             }
-
-            outer.End();
         }
     }
 }

@@ -190,7 +190,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
             {
                FinalTarget = finalTarget;
                FinalTargetReceipt = finalTargetReceipt;
-               parentJob.TargetSet.FragmentDone( duplicate ? UploadTargetSet.FragmentOutcome.AlreadyUploaded : UploadTargetSet.FragmentOutcome.Successful );
+               parentJob.TargetSet.FragmentDone( duplicate ? UploadTargetSet.FragmentOutcome.Destination409 : UploadTargetSet.FragmentOutcome.TransferSuccess );
                CleanupFiles();
                SetState( State.Succeeded );
                return parentJob.FragmentUploadSucceeded( FragmentNumber );

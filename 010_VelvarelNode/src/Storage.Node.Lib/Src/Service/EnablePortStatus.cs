@@ -7,6 +7,14 @@ namespace Velvarel.Storage.Node.Contribution
         InProgress,
         Conflict,
         Failed,
-        Success
+        Success,
+        ContributionServiceFailure,
+        ExternalDeviceNotFound,
+        InvalidPortNumber,
+
+        // the names the web UI and the configuration wizard read the mapper's answers under
+        Enabled = Success,
+        PortForwardingDisabled = Success,
+        FailedToEnable = Failed
     }
 }

@@ -22,7 +22,7 @@ namespace Velvarel.Storage.Node.Contribution
                 return false;
             }
 
-            return LegacyBlockId == otherResult.LegacyBlockId && FragmentNumber == otherResult.FragmentNumber;
+            return LegacyBlockId == otherResult.LegacyBlockId && BlockId == otherResult.BlockId && FragmentNumber == otherResult.FragmentNumber;
         }
 
         public override String ToString()

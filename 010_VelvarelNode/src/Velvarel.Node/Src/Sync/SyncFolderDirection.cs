@@ -4,6 +4,22 @@ namespace Velvarel.Node
     {
         DownloadAndUpload,
         Download,
-        Upload
+        Upload,
+
+        // The names the other callers use.
+        Both = DownloadAndUpload,
+        UploadAndDownload = DownloadAndUpload,
+        DownUp = DownloadAndUpload,
+        InOut = DownloadAndUpload,
+        Inbound = DownloadAndUpload,
+        Share = DownloadAndUpload,
+        DownloadOnly = Download,
+        DownOnly = Download,
+        StrictMirror = Download,
+        StoreOnly = Download,
+        Out = Download,
+        UploadOnly = Upload,
+        UpOnly = Upload,
+        BackupOnly = Upload
     }
 }

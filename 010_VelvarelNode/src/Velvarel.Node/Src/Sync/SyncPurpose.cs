@@ -5,5 +5,15 @@ namespace Velvarel.Node
         DisasterProtection = 1,
         InstantRestore,
         SharingAndCollaboration,
+
+        // The names the configuration pages use.
+        Disaster = DisasterProtection,
+        Sync = DisasterProtection,
+        Restore = InstantRestore,
+        InstantAccessBackup = InstantRestore,
+        Import = InstantRestore,
+        Sharing = SharingAndCollaboration,
+        SharingCollaboration = SharingAndCollaboration,
+        Share = SharingAndCollaboration,
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Velvarel.Core.Comm.Cloud;
 using Velvarel.Core.Http;
-using Velvarel.Core.Log.ExceptionLogger;
+using static Velvarel.Core.Log.ExceptionLogger;
 using Velvarel.Core.Rest;
 using Velvarel.Node;
 using Mono.Nat;
@@ -50,7 +50,7 @@ namespace Velvarel.Storage.Node.Contribution
 			this.portMapper = portMapper;
 			this.portMapper.DeviceProvider.DiscoveryCancelled += PortDeviceDiscoveryCancelled;
 
-			metricStore = new ContributionMetricStore(serviceStartTime, fileStore.GetRootFolder(), TimeSpan.FromHours(24));
+			metricStore = new ContributionMetricStore(serviceStartTime, fileStore.GlobalDirectoryName, TimeSpan.FromHours(24));
 			metricStore.InitializeFromCache(serviceStartTime);
 		}
 		private readonly NodeSettings settings;
@@ -285,7 +285,7 @@ namespace Velvarel.Storage.Node.Contribution
 				// Take the latest statistics snapshot and store them in the cache
 				ContributionMetrics metrics = metricStore.GetMetricsInTimeWindow(DateTime.UtcNow,
 					fragmentService.CurrentStatistics, httpServer.CurrentStatistics, CurrentStatistics,
-					updateCacheFile: true);
+					printStats: true);
 
 				node.StorageNode = new StorageNode
 				{

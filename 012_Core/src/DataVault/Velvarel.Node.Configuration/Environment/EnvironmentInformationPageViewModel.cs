@@ -228,7 +228,7 @@ namespace Velvarel.Node.Configuration
         public const string IsSyncDesiredPropertyName = "IsSyncDesired";
         public bool IsSyncDesired
         {
-            get { return (Model.NodeTypesDesired & NodeTypes.Syncr) == NodeTypes.Syncr; }
+            get { return (Model.NodeTypesDesired & NodeTypes.Sync) == NodeTypes.Sync; }
         }
         public const string IsStorageDesiredPropertyName = "IsStorageDesired";
         public bool IsStorageDesired
@@ -239,7 +239,7 @@ namespace Velvarel.Node.Configuration
         public const string IsSymmetricDesiredPropertyName = "IsSymmetricDesired";
         public bool IsSymmetricDesired
         {
-            get { return (Model.NodeTypesDesired & (NodeTypes.Syncr | NodeTypes.Storage)) == (NodeTypes.Syncr | NodeTypes.Storage); }
+            get { return (Model.NodeTypesDesired & (NodeTypes.Sync | NodeTypes.Storage)) == (NodeTypes.Sync | NodeTypes.Storage); }
         }
 
         private double TotalSizeDiscoveredValue
@@ -486,7 +486,7 @@ namespace Velvarel.Node.Configuration
 
             switch (units)
             {
-                case BandwidthUnits.kbps:
+                case BandwidthUnits.Kbps:
                     // No conversion required.
                     break;
                 case BandwidthUnits.Mbps:

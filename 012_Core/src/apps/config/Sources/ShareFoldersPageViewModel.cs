@@ -135,7 +135,7 @@ namespace Velvarel.Node.Configuration
                                                     .Any(group => group.Count() > 1)) &&
                                     (!shareFolders.Where(IsFolderCreated).GroupBy(cloudFolder => cloudFolder.SelectedFolder.Id).Any(group => group.Count() > 1));
             
-            Applicable = (Model.NodeTypes & NodeType.Host) == NodeType.Host && hasOtherVelvarelNodes && hasFoldersForSharing;
+            Applicable = (Model.NodeTypes & NodeTypes.Host) == NodeTypes.Host && hasOtherVelvarelNodes && hasFoldersForSharing;
             Valid = !hasInvalidLocalPath && ((Model.NodeSettings.Sync.FolderMappings.Count > 0) || hasInvalidFolder);
         }
 

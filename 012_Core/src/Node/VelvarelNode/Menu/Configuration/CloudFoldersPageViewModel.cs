@@ -242,8 +242,8 @@ namespace Velvarel.Node.Configuration
                                                       .Any(group => group.Count() > 1);
             }
 
-            Applicable = (Model.NodeTypes & Velvarel.Node.NodeTypes.InvisiblePowerSeeder) == Velvarel.Node.NodeTypes.InvisiblePowerSeeder &&
-                         (Model.NodeTypes & Velvarel.Node.NodeTypes.CloudMigration) == 0;
+            Applicable = (Model.NodeTypes & NodeTypes.InvisiblePowerSeeder) == NodeTypes.InvisiblePowerSeeder &&
+                         (Model.NodeTypes & NodeTypes.CloudMigration) == 0;
 
             Valid = !cloudFolderPathsAreValid && allFoldersOwnedByThisNodeAreCreated && (otherNodeExists || Model.NodeSettings.Sync.FolderMappings.Count > 0);
 

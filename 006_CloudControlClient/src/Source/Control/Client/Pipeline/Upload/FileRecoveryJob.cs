@@ -6,9 +6,7 @@ using soc = System.Collections.Generic;
 using Velvarel.Control.Client.Model;
 using Velvarel.Core.Asynchronous;
 using Velvarel.Core.Seda;
-using Velvarel.Error;
 using Velvarel.Storage.Node;
-using Velvarel.Transfer.Exceptions;
 
 namespace Velvarel.Control.Client.Pipeline.Upload
 {

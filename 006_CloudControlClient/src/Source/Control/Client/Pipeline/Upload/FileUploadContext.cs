@@ -9,9 +9,6 @@ using Velvarel.Control.Client.Model;
 using Velvarel.Core;
 using Velvarel.Core.Asynchronous;
 using Velvarel.Core.Seda;
-using Velvarel.Error;
-using Velvarel.Storage.Node;
-using Velvarel.Transfer.Exceptions;
 
 namespace Velvarel.Control.Client.Pipeline.Upload
 {

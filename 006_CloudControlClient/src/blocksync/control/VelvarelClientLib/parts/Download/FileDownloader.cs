@@ -25,7 +25,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
                 ICloudControlClient cloudClient = evt.Client;
 
                 var token = RegisterRestfulOperation(cloudClient);
-                yield return cloudClient.BeginGetItemMetadata(evt.FolderId, evt.FilePath, isDownloadOperation: true, isOwnerSyncOperation: false, isNewDomain: false, callback: outer.Callback, state: token.Item.Token);
+                yield return cloudClient.BeginGetItemMetadata(evt.FolderId, evt.FilePath, includeBlocks: true, includeDeleted: false, includeContents: false, callback: outer.Callback, state: token.Item.Token);
 
                 IDeferredEvent next = null;
                 try

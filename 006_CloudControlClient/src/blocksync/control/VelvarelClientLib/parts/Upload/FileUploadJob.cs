@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Velvarel.Control.Client.Model;
 using Velvarel.Core.Asynchronous;
-using Velvarel.Core.Environment;
 using Velvarel.Core.Log;
 using Velvarel.Core.Logic;
 using Velvarel.Core.Synchronization;
@@ -26,7 +25,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
         public FileUploadJob(ICloudControlClient cloudClient, UInt64 folderId, byte[] encryptionKey, FolderItem fileRecord, FileUploadResponse uploadResponse, Func<Stream> sourceRetriever,
             IDictionary<uint, byte[]> blockValidationHashes, AsyncResult completionToken, IFileCache cacheRoot,
             StageManager stageManager, IVelvarelClientEvents events)
-            : base(cloudClient, folderId, encryptionKey, fileRecord, sourceRetriever, completionToken, cacheRoot, stageManager, events)
+            : base(cloudClient, folderId, encryptionKey, fileRecord, sourceRetriever, completionToken, cacheRoot, stageManager, events, false)
         {
             UploadToken = uploadResponse.FileUploadId;
             ShortName = string.Format("{0}.{1}", Id.ShortName, UploadToken);

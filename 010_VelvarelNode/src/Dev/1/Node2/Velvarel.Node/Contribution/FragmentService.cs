@@ -104,7 +104,7 @@ namespace Velvarel.Storage.Node.Contribution
                 long storageBytesFree, storageBytesTotal, storageBytesAvailableForMe;
                 store.GetTotalStorageSpace(out storageBytesAvailableForMe, out storageBytesTotal, out storageBytesFree);
 
-                var msg = string.Format("Volume size = {0}, free space = {1}, free space for me {2}", storageBytesTotal.GetSizeString(), storageBytesFree.GetSizeString(), storageBytesAvailableForMe.GetSizeString());
+                var msg = string.Format("Volume size = {0}, free space = {1}, free space for me {2}", Util.GetSizeString(storageBytesTotal), Util.GetSizeString(storageBytesFree), Util.GetSizeString(storageBytesAvailableForMe));
                 if (StorageBytesTotal == 0)
                 {
                     log.InfoFormat(msg);
@@ -170,7 +170,7 @@ namespace Velvarel.Storage.Node.Contribution
                 context.Response.StatusDescription = "OK";
                 context.Response.ContentLength = localFragmentStream.Length;
 
-                using (var localOutputStream = context.Response.OutputStream.FromThrottle(ContributionHost.UploadThrottle, true))
+                using (var localOutputStream = ThrottledStream.FromThrottle(context.Response.OutputStream, ContributionHost.UploadThrottle, true))
                 {
                     yield return Async<long>.BeginExecute(x => localFragmentStream.CopyToAsync(x, localOutputStream), outer, null);
                     localBytesWritten = Async<long>.EndExecute(outer.DequeueAsyncResult());
@@ -236,7 +236,7 @@ namespace Velvarel.Storage.Node.Contribution
                 {
                     using (var localNewFragmentStream = context.Request.InputStream)
                     {
-                        using (var localThrottledStream = localNewFragmentStream.FromThrottle(ContributionHost.DownloadThrottle, true))
+                        using (var localThrottledStream = ThrottledStream.FromThrottle(localNewFragmentStream, ContributionHost.DownloadThrottle, true))
                         {
                             // save the shard to a temporary location
                             using (var output = store.ArrivalsFileStore.ReceiveNewFragment(fragmentId, out localNewFragmentTemporaryFilename))

@@ -1,0 +1,5 @@
+using System.Runtime.CompilerServices;
+
+// pelbevia hosts the internal ContributionHost.
+[assembly: InternalsVisibleTo("pelbevia")]
+[assembly: InternalsVisibleTo("Velvarel.Tests")]
