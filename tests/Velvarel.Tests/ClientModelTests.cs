@@ -5,6 +5,7 @@ using Velvarel.Control.Client.Model.Serializer;
 using Velvarel.Core;
 using Velvarel.Core.Serialization;
 using Xunit;
+using Node = Velvarel.Control.Client.Model.Node;
 
 namespace Velvarel.Tests
 {
