@@ -5,10 +5,11 @@ using Velvarel.Control.Client.Model.Serializer;
 using Velvarel.Core;
 using Velvarel.Core.Serialization;
 using Xunit;
-using Node = Velvarel.Control.Client.Model.Node;
 
 namespace Velvarel.Tests
 {
+    using Node = Velvarel.Control.Client.Model.Node;
+
     public class ClientModelTests
     {
         // The serializers registered the way CloudControlClient registers them.
