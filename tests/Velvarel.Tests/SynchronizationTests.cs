@@ -18,7 +18,7 @@ namespace Velvarel.Tests
             Assert.Equal(Item, new ItemId(Item.GetBytes()));
             Assert.True(Item.CompareTo(Item.IncrementByOne()) < 0);
             Assert.Equal(43ul, Item.IncrementByOne().CreationTick);
-            Assert.Equal(ItemId.MinValue, ItemId.MaxValue.IncrementByOne());
+            Assert.Equal(ItemId.MaxValue, ItemId.MaxValue.IncrementByOne());
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace Velvarel.Storage.Node
             return relativePath.Trim(Separator).Replace(Separator, Path.DirectorySeparatorChar);
         }
 
-        public static ushort GetDepth(string relativePath)
+        public static ushort GetDepth(this string relativePath)
         {
             return (ushort)relativePath.Trim(Separator).Split(Separator).Length;
         }

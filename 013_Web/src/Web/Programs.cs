@@ -16,6 +16,7 @@ using RestfulRouting;
 using Velvarel.Core;
 using Velvarel.Core.FS;
 using Velvarel.Node.Web.Controllers;
+using FileInfo = System.IO.FileInfo;
 using Path = Velvarel.Core.FS.Path;
 
 namespace Velvarel.Node.Web

@@ -266,7 +266,7 @@ namespace Velvarel.Control.Client
 
             string path = BuildUrl(string.Format("/Node/{0}/Heartbeat", node.Id), null);
             return BeginRequest<Node, List<NodeTask>>(
-                "POST", baseUriSecure, path, node, true, false, callback, state, false, Format.Json);
+                "POST", baseUriSecure, path, node, true, false, callback, state, false, Format.Binary);
         }
 
         public IList<NodeTask> EndNodeHeartbeat(IAsyncResult asyncResult)
@@ -997,7 +997,7 @@ namespace Velvarel.Control.Client
                 path = BuildApiUrl("folder/" + folderId + "/search", values);
             }
 
-            return BeginRequest<object, List<ItemMetadata>>(
+            return BeginRequest<object, GenericRestResponse<IList<ItemMetadata>>>(
                 "GET", baseUriSecure, path, null, true, false, callback, state, false, Format.Binary);
         }
 

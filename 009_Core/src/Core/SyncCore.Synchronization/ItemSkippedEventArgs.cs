@@ -7,7 +7,7 @@ namespace Velvarel.Core.Synchronization
     /// </summary>
     public class ItemSkippedEventArgs : ItemApplyingEventArgs
     {
-        public ItemSkippedEventArgs(ItemChange change, SkipReason reason, Exception exception)
+        public ItemSkippedEventArgs(ItemChange change, SkipReason reason, Exception exception = null)
             : base(change)
         {
             Reason = reason;

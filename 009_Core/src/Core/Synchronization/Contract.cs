@@ -25,7 +25,7 @@ namespace Velvarel.Core.Synchronization
         /// </summary>
         RenameSourceFiles = 3,
 
-        RemoteWins = Overwrite,
+        RemoteWins = None, // what the local applier asks to learn whether a change conflicts: no policy resolves it
     }
 
     public enum SyncDirection

@@ -69,10 +69,15 @@ namespace Velvarel.Core.Synchronization
         }
 
         /// <summary>
-        /// The next id in order (the maximum wraps to the minimum).
+        /// The next id in order; the maximum stays the maximum (a range up to it has no range after it).
         /// </summary>
         public ItemId IncrementByOne()
         {
+            if (this == MaxValue)
+            {
+                return this;
+            }
+
             var bytes = GetBytes();
             for (int i = bytes.Length - 1; i >= 0 && ++bytes[i] == 0; i--)
             {

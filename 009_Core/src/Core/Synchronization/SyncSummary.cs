@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 namespace Velvarel.Core.Synchronization
 {
     [JsonObject(MemberSerialization.OptIn)]
-    public class SyncSummary
+    public partial class SyncSummary
     {
         internal const int ToStringMapCountDetailLimit = 10;
         [JsonProperty("replicas")]

@@ -7,7 +7,6 @@ using Velvarel.Core;
 using Velvarel.Core.FS;
 using Velvarel.Core.Synchronization;
 using Velvarel.Node.Tracking;
-using Velvarel.Node.Util;
 using Velvarel.Storage.Node;
 using DirectoryInfo = Velvarel.Core.FS.DirectoryInfo;
 using FileInfo = Velvarel.Core.FS.FileInfo;
@@ -304,7 +303,7 @@ namespace Velvarel.Node.Sync
 
                     log.WarnFormat("Skipping sub-folder '{0}':{1}", subFolderPath, Environment.NewLine + e);
                     var sqliteException = e as SQLiteException;
-                    if (sqliteException != null && sqliteException.ErrorCode == SQLiteErrorCode.Corrupt)
+                    if (sqliteException != null && sqliteException.ResultCode == SQLiteErrorCode.Corrupt)
                     {
                         throw;
                     }

@@ -695,7 +695,7 @@ namespace Velvarel.Node.Sync
 
         private void SetCorruptMetadataIfNeeded(SQLiteException sqliteEx)
         {
-            if (sqliteEx != null && sqliteEx.ErrorCode == SQLiteErrorCode.Corrupt)
+            if (sqliteEx != null && sqliteEx.ResultCode == SQLiteErrorCode.Corrupt)
             {
                 corruptMetadata = true;
             }
@@ -885,7 +885,7 @@ namespace Velvarel.Node.Sync
                                                     select job.Failure into ex 
                                                            where ex is SQLiteException 
                                                            select ex as SQLiteException into sqlEx 
-                                                           where sqlEx.ErrorCode == SQLiteErrorCode.Corrupt select sqlEx).
+                                                           where sqlEx.ResultCode == SQLiteErrorCode.Corrupt select sqlEx).
                                                            FirstOrDefault();
             if (corruptException != null)
             {
@@ -1242,7 +1242,7 @@ namespace Velvarel.Node.Sync
                                         this.streamsInProgress.Add(sourceStream);
                                     }
 
-                                    using (var localStream = ThrottledStream.FromThrottle(sourceStream, throttle, isReadOnly: false))
+                                    using (var localStream = ThrottledStream.FromThrottle(sourceStream, throttle, closeStream: false))
                                     {
                                         yield return Async<long>.BeginExecute(ae => localStream.CopyToAsync(ae, localCopyStream), outer);
                                         Async<long>.EndExecute(outer.DequeueAsyncResult());
@@ -1369,7 +1369,7 @@ namespace Velvarel.Node.Sync
                                 () => this.volumeSnapshotManager.GetReadStream(localPath, bufferSize),
                                 localItem),
                             throttle,
-                            isReadOnly: true);
+                            closeStream: true);
                     try
                     {
                         lock (this.streamsInProgress)

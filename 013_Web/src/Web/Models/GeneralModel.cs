@@ -5,7 +5,7 @@ namespace Velvarel.Node.Web.Models
     using System.Linq;
     using System.Web.Mvc;
     using Velvarel.Core;
-    using Resources;
+    using Resources = Velvarel.Node.Web.Resources;
     using Utility;
     using Api;
     using Control.Client.Model;

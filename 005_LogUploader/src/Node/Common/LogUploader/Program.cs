@@ -19,6 +19,7 @@ namespace Velvarel.Node.LogUploader
         private static string nodeConfigFilePath;
         private static string logDirectoryPath;
         private static Mutex appMutex;
+        private static FileStream instanceLock;
 
         public static void Main(string[] args)
         {
@@ -45,6 +46,7 @@ namespace Velvarel.Node.LogUploader
             // Check if another instance of LogUploader is running, exit with error if that is the case.
             bool isNotAlreadyRunning;
             appMutex = new Mutex(true, "LogUploader", out isNotAlreadyRunning);
+            isNotAlreadyRunning = isNotAlreadyRunning && LockInstance();
 
             if (!isNotAlreadyRunning)
             {
@@ -85,6 +87,21 @@ namespace Velvarel.Node.LogUploader
             log4net.GlobalContext.Properties["velvarelconfigLogFile"] = Path.Combine(assemblyLocation, Path.Combine("logs", "velvarelconfig.log"));
 
             XmlConfigurator.ConfigureAndWatch(new FileInfo(Path.Combine(assemblyLocation, "LogUploader.log.config")));
+        }
+
+        // Named mutexes are per process on Mono: a lock on a file beside the exe keeps a second instance out.
+        private static bool LockInstance()
+        {
+            instanceLock = new FileStream(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "LogUploader.lock"), System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
+            try
+            {
+                instanceLock.Lock(0, 1);
+                return true;
+            }
+            catch (IOException)
+            {
+                return false;
+            }
         }
 
         private static void UnhandledExceptionEventHandler(object sender, UnhandledExceptionEventArgs e)

@@ -50,7 +50,7 @@ namespace Velvarel.Node.Sync
                 }
 
                 var sqLiteException = ex as SQLiteException;
-                if (null != sqLiteException && SQLiteErrorCode.Corrupt == sqLiteException.ErrorCode)
+                if (null != sqLiteException && SQLiteErrorCode.Corrupt == sqLiteException.ResultCode)
                 {
                     syncTerminationReason = SyncTerminationReason.CloudIndexCorrupted;
                     break;

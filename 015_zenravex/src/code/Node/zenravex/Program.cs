@@ -6,6 +6,7 @@ using log4net.Config;
 
 using Velvarel.Core.FS;
 
+using FileInfo = System.IO.FileInfo;
 using Path = Velvarel.Core.FS.Path;
 
 namespace Velvarel.Node.Sync

@@ -14,7 +14,9 @@ namespace Velvarel.Node.Web.Controllers
     using Velvarel.Core.Http;
     using Velvarel.Core.Rest;
     using Velvarel.Node.Api;
-    using Velvarel.Node.Api.Service;
+    using static Velvarel.Node.Api.Service;
+    using MachineConfigModel = Velvarel.Node.Web.Models.MachineConfigModel;
+    using Node = Velvarel.Node.Api.Node;
     using Velvarel.Node.Application;
     using Velvarel.Node.Configuration;
     using Velvarel.Node.Web.Models;

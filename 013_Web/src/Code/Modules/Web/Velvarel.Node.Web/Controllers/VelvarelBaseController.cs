@@ -16,6 +16,7 @@ namespace Velvarel.Node.Web.Controllers
     using Newtonsoft.Json;
 
     using Account = Velvarel.Node.Api.Account;
+    using Node = Velvarel.Node.Api.Node;
 
     /// <summary>
     /// Contains common functions used by all controllers.
