@@ -9,6 +9,7 @@ namespace Velvarel.Core.Synchronization
     /// Identifies an item by its depth, the replica that created it and the tick of its creation.
     /// Ids order as their bytes do (big-endian), so the database sorts them the same way.
     /// </summary>
+    [Serializable]
     [TypeConverter(typeof(ItemIdTypeConverter))]
     public struct ItemId : IEquatable<ItemId>, IComparable<ItemId>, IModelSerializable
     {

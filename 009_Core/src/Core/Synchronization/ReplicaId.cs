@@ -6,6 +6,7 @@ namespace Velvarel.Core.Synchronization
     /// <summary>
     /// Identifies a replica by 16 bytes, ordered as they are stored (big-endian).
     /// </summary>
+    [Serializable]
     [TypeConverter(typeof(ReplicaIdTypeConverter))]
     public struct ReplicaId : IEquatable<ReplicaId>, IComparable<ReplicaId>
     {
