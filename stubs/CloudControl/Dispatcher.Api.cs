@@ -310,16 +310,18 @@ namespace CloudControl
             return Placement(state, BlockUploadAction.Upload, block.Fragments == null ? null : block.Fragments.Keys.ToList(), null);
         }
 
-        /// <summary>A new commit token and, as targets, the storage nodes that reported an end point (but the one excepted).</summary>
+        /// <summary>A new commit token and one target per fragment (each target takes one), spread over the storage nodes that reported an end point (but the one excepted).</summary>
         private BlockUploadResponse Placement(BlockState state, BlockUploadAction action, ICollection<byte> positions, OverlayId? except)
         {
             state.CommitToken = store.NextId();
             state.Targets = new Dictionary<int, OverlayId>();
             var targets = new List<FragmentUploadTarget>();
-            foreach (Node node in store.Nodes.Values.Where(n => n.StorageNode != null && n.StorageNode.IPEndPoint != null && n.Id != except))
+            List<Node> nodes = store.Nodes.Values.Where(n => n.StorageNode != null && n.StorageNode.IPEndPoint != null && n.Id != except).ToList();
+            int count = nodes.Count == 0 ? 0 : Math.Max(nodes.Count, positions == null ? 0 : positions.Count);
+            for (int i = 0; i < count; i++)
             {
-                targets.Add(new FragmentUploadTarget { TargetId = targets.Count + 1, EndPoint = node.StorageNode.IPEndPoint });
-                state.Targets[targets.Count] = node.Id;
+                targets.Add(new FragmentUploadTarget { TargetId = i + 1, EndPoint = nodes[i % nodes.Count].StorageNode.IPEndPoint });
+                state.Targets[i + 1] = nodes[i % nodes.Count].Id;
             }
 
             return new BlockUploadResponse

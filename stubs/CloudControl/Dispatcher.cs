@@ -339,7 +339,7 @@ namespace CloudControl
             return string.Format("stored {0} bytes", store.Logs[key].Length);
         }
 
-        /// <summary>The stand-in's own control: queues a task for a node's next heartbeat.</summary>
+        /// <summary>The stand-in's own control: queues a task for a node's next heartbeat (type recovery, adjust, or bcheck of a target node's fragment).</summary>
         private object QueueTask(Call call)
         {
             OverlayId nodeId;
@@ -348,13 +348,17 @@ namespace CloudControl
 
             Func<string, long> value = name => long.Parse(call.Arg(name) ?? "0");
             NodeTask task;
-            if (call.Arg("type") == "recovery")
+            OverlayId target;
+            FragmentId fragment;
+            if (call.Arg("type") == "bcheck" && OverlayId.TryParse(call.Arg("target"), out target) && store.Nodes.ContainsKey(target) && FragmentId.TryParse(call.Arg("fragment") ?? string.Empty, out fragment))
+                task = NodeTask.CreateSubBcheckTask(new OverlayEndPoint { Id = target, EndPoint = store.Nodes[target].StorageNode == null ? null : store.Nodes[target].StorageNode.IPEndPoint }, nodeId, fragment, DateTime.UtcNow);
+            else if (call.Arg("type") == "recovery")
                 task = NodeTask.CreateRecoveryTask();
             else if (call.Arg("type") == "adjust")
                 task = NodeTask.CreateAdjustSettingsTask(value("uploadRate"), value("uploadBurst"), value("downloadRate"), value("downloadBurst"),
                     value("maxConcurrentRequests"), value("maxQueueLength"), value("diskThrottle"), value("confirmBatchLimit"), value("confirmBackoffLimit"));
             else
-                throw new Fail(HttpStatusCode.BadRequest, "type must be recovery or adjust");
+                throw new Fail(HttpStatusCode.BadRequest, "type must be recovery, adjust or bcheck (with target node and fragment name)");
 
             if (!store.Tasks.ContainsKey(nodeId))
                 store.Tasks[nodeId] = new List<NodeTask>();

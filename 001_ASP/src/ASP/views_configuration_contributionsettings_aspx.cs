@@ -230,7 +230,7 @@ __ctrl.SetRenderMethodDelegate(new System.Web.UI.RenderMethod(__RenderContent3))
             this.WriteUTF8ResourceString(@__w, 17930, 481, true);
             
             #line 168 "..\..\Configuration\ContributionSettings.aspx"
-                                @__w.Write((int)EventHandlers.ContributionPortTestResult.ConfigurationSuccess);
+                                @__w.Write((int)Velvarel.Node.Web.Models.PortConfigurationResponse.Success);
 
 #line default
 #line hidden
@@ -251,7 +251,7 @@ __ctrl.SetRenderMethodDelegate(new System.Web.UI.RenderMethod(__RenderContent3))
             @__w.Write("\');\r\n                }\r\n                else if (response == ");
 
 #line 172 "..\..\Configuration\ContributionSettings.aspx"
-                  @__w.Write((int)EventHandlers.ContributionPortTestResult.InternalFailure);
+                  @__w.Write((int)Velvarel.Node.Web.Models.PortConfigurationResponse.Internal);
 
 #line default
 #line hidden
@@ -273,7 +273,7 @@ __ctrl.SetRenderMethodDelegate(new System.Web.UI.RenderMethod(__RenderContent3))
                     "         else if (response == ");
 
 #line 178 "..\..\Configuration\ContributionSettings.aspx"
-                        @__w.Write((int)EventHandlers.ContributionPortTestResult.PortRequired);
+                        @__w.Write((int)Velvarel.Node.Web.Models.PortConfigurationResponse.Error);
 
 #line default
 #line hidden

@@ -1,4 +1,8 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
+
+// the version the heartbeat reports and /Stats shows (Util.GetAssemblyVersion), as the pelbevia-3.10.6.0 sources are
+[assembly: AssemblyInformationalVersion("3.10.6.0")]
 
 // pelbevia hosts the internal ContributionHost.
 [assembly: InternalsVisibleTo("pelbevia")]

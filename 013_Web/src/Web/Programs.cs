@@ -30,6 +30,7 @@ namespace Velvarel.Node.Web
             public Routes()
             {
                 Map("default.aspx").To<HomeController>(c => c.Index(string.Empty));
+                Map("").To<HomeController>(c => c.Index(string.Empty));
 
                 Resources<HomeController>(() =>
                 {

@@ -184,7 +184,7 @@ namespace Velvarel.Node.Web.Resources
         public const string ValidatorMessage_NoDecimals = "Enter a whole number.";
         public const string ValidatorMessage_NoSyncOverlap = "Sync folders may not overlap.";
         public const string ValidatorMessage_SpecialCharacters = "These characters are not allowed: ; < > & ! #";
-        public const string ValidatorMessage_Time = "Enter a time such as 8:00.";
+        public const string ValidatorMessage_Time = "{0}: enter a time such as 8:00.";
         public const string ValidatorMessage_UniqueCustomerNameRequired = "A customer of that name exists.";
         public const string ValidatorMessage_UniqueNodeNameRequired = "A device of that name exists.";
         public const string Wednesday = "Wednesday";
