@@ -34,7 +34,11 @@ namespace CloudControl
         public readonly Dictionary<string, byte[]> Logs = new Dictionary<string, byte[]>();
 
         public readonly List<BcheckReport> BcheckReports = new List<BcheckReport>();
-        public readonly ThrottleConstants Throttle = new ThrottleConstants();
+        /// <summary>The service's contribution policy: 1 Mbit/s per TB contributed, at least 256 kbit/s and 1 GiB.</summary>
+        public readonly ThrottleConstants Throttle = new ThrottleConstants
+        {
+            BpsPerContributionByte = 1e-6, MinimumBitRate = 256000, MinimumPledge = 1L << 30,
+        };
 
         public ulong NextId()
         {

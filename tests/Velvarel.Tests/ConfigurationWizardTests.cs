@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Velvarel.Node;
 using Velvarel.Control.Client.Model;
 using Velvarel.Node.Application;
 using Velvarel.Node.Configuration;
@@ -44,6 +46,29 @@ namespace Velvarel.Tests
             Assert.Equal(2000, reloaded.NodeSettings.UploadBandwidthCapacity);
             Assert.Equal(tempDir, reloaded.NodeSettings.Contribution.FragmentStorePath);
             Assert.Equal(12.5, reloaded.DatasetTotalSize);
+        }
+
+        [Fact]
+        public void NodeConfigSavesWithClearedCredentials()
+        {
+            var model = new MachineConfigModel(CloudUrl);
+            model.NodeSettings.Contribution.Credentials = null;
+            model.ForceSave();
+
+            var reloaded = new MachineConfigModel(CloudUrl);
+            Assert.False(reloaded.NodeSettings.Contribution.Credentials.IsValid);
+        }
+
+        [Fact]
+        public void WizardPagesBuildBeforeSignIn()
+        {
+            var model = new MachineConfigModel(CloudUrl);
+            var bandwidth = new BandwidthPageViewModel(model, new ResourceConstraintAnalyzerService());
+            Assert.Equal(0, bandwidth.PledgeValue);
+
+            new CloudFoldersPageViewModel(model, null).OnActivated();
+            var mapping = model.NodeSettings.Sync.FolderMappings.Cast<SyncFolderMapping>().Single();
+            Assert.Equal(Path.GetFileName(mapping.LocalPath), mapping.RemoteFolderName);
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace Velvarel.Node
         public CredentialsSettings Credentials
         {
             get { return this["credentials"] as CredentialsSettings; }
-            set { this["credentials"] = value; }
+            set { this["credentials"] = value ?? new CredentialsSettings(); }
         }
 
         [ConfigurationProperty("port", DefaultValue = 0, IsRequired = false)]

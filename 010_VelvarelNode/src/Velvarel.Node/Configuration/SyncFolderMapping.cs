@@ -32,7 +32,7 @@ namespace Velvarel.Node
         public CredentialsSettings Credentials
         {
             get { return this["credentials"] as CredentialsSettings; }
-            set { this["credentials"] = value; }
+            set { this["credentials"] = value ?? new CredentialsSettings(); }
         }
 
         [ConfigurationProperty("remoteFolderName", IsRequired = false)]

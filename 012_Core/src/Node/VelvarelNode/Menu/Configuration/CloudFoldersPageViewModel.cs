@@ -402,7 +402,7 @@ namespace Velvarel.Node.Configuration
         private void AddDefaultMapping()
         {
             string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            int slashIdx = path.LastIndexOf('\\') + 1;
+            int slashIdx = path.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1;
             string folderName = path.Substring(slashIdx, path.Length - slashIdx);
 
             SyncFolderMapping folderMapping = new SyncFolderMapping
