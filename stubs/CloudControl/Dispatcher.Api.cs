@@ -38,6 +38,12 @@ namespace CloudControl
                 return state.Folder;
             }
 
+            if (head == "folder" && part == "block") // recovery downloads report under folder 0
+            {
+                ReportDownload(Find(store.Blocks, call.Seg(3), "block"), call.Read<BlockDownloadResult>());
+                return null;
+            }
+
             if (head == "folder")
             {
                 FolderState folder = FindFolder(call, id);
@@ -66,9 +72,6 @@ namespace CloudControl
                         if (call.Seg(5) == null)
                             return InitiateBlock(upload, call.Read<FileBlock>());
                         Commit(Find(store.Blocks, call.Seg(5), "block"), call.Read<BlockUploadResult>());
-                        return null;
-                    case "block":
-                        ReportDownload(Find(store.Blocks, call.Seg(3), "block"), call.Read<BlockDownloadResult>());
                         return null;
                 }
             }

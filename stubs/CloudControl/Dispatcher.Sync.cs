@@ -149,10 +149,12 @@ namespace CloudControl
             return new BlockRecoveryResponse
             {
                 BlockId = lost.Key, BlockCommitToken = placement.BlockCommitToken, Format = placement.Format, Size = state.Block.Size,
-                Fragments = state.Holders.Where(h => !lost.Value.Contains(h.Key)).ToDictionary(h => h.Key, h => new Fragment
+                // every fragment with its hash (the client derives the block id from all and checks the rebuilt ones), the lost at no end point
+                Fragments = state.Block.Fragments.ToDictionary(f => f.Key, f => new Fragment
                 {
-                    Hash = state.Block.Fragments[h.Key].Hash, Position = h.Key,
-                    NodeEndPoint = store.Nodes[h.Value].StorageNode == null ? null : store.Nodes[h.Value].StorageNode.IPEndPoint,
+                    Hash = f.Value.Hash, Position = f.Key,
+                    NodeEndPoint = lost.Value.Contains(f.Key) || !state.Holders.ContainsKey(f.Key) || store.Nodes[state.Holders[f.Key]].StorageNode == null
+                        ? null : store.Nodes[state.Holders[f.Key]].StorageNode.IPEndPoint,
                 }),
                 FragmentPositions = placement.FragmentPositions, Targets = placement.Targets,
             };

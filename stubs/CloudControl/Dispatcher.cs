@@ -279,8 +279,9 @@ namespace CloudControl
             }
 
             List<NodeTask> tasks;
-            if (!store.Tasks.TryGetValue(node.Id, out tasks))
-                return new List<NodeTask>();
+            bool signingOff = beat.StorageNode != null && beat.StorageNode.IPEndPoint == null;
+            if (signingOff || !store.Tasks.TryGetValue(node.Id, out tasks))
+                return new List<NodeTask>(); // a stopping node would drop them
 
             store.Tasks.Remove(node.Id);
             return tasks;

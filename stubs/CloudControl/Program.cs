@@ -25,7 +25,17 @@ namespace CloudControl
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(o => dispatcher.Serve(context));
+                ThreadPool.QueueUserWorkItem(o =>
+                {
+                    try
+                    {
+                        dispatcher.Serve(context);
+                    }
+                    catch (Exception e) // the response is gone (client away, or answered by HttpListener itself, e.g. 411)
+                    {
+                        Console.Error.WriteLine("{0} {1}: no answer sent: {2}", context.Request.HttpMethod, context.Request.RawUrl, e.Message);
+                    }
+                });
             }
         }
     }
