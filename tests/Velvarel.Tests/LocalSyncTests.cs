@@ -170,20 +170,53 @@ namespace Velvarel.Tests
             Assert.Equal(new[] { "local" }, Contents());
         }
 
-        // a.txt changed here ("local") and on a remote replica that had not seen this change
-        private int ApplyConflictingChange(ConflictResolutionPolicy policy, string remoteContent)
+        [Fact]
+        public void ADownloadedFileIsNotDetectedAgain()
         {
-            File.WriteAllText(Path.Combine(root, "a.txt"), "local");
+            // the remote time has 100 ns digits a file system may not keep
+            ApplyConflictingChange(ConflictResolutionPolicy.None, "remote", false);
+            using (var provider = Open())
+            {
+                var applied = Item(provider, "a.txt").ChangeVersion;
+                Detect(provider);
+                Assert.Equal(applied, Item(provider, "a.txt").ChangeVersion);
+            }
+        }
+
+        [Fact]
+        public void ARemoteDeleteKeepsAFileChangedSinceDetection()
+        {
+            var path = Path.Combine(root, "a.txt");
+            File.WriteAllText(path, "one");
+            using (var provider = Open())
+            {
+                Detect(provider);
+                var item = Item(provider, "a.txt");
+                File.WriteAllText(path, "changed");
+                File.SetLastWriteTimeUtc(path, item.ModifiedTimeUtc.Value.AddSeconds(1));
+
+                // a remote replica that saw the detected version deleted it
+                var tombstone = new ItemChange(item) { IsTombstone = true, ChangeVersion = new VersionElement(1, 5) };
+                var batch = Batch(provider, tombstone, ReplicaId.NewId(), new JObject { { "0", item.ChangeVersion.Tick }, { "1", 5 } });
+                provider.ApplyChangeBatch(batch, ConflictResolutionPolicy.RenameTargetFiles, new RemoteLoader(tombstone, new byte[0]), new CountingEvents(), new NoCancel());
+            }
+
+            Assert.Equal("changed", File.ReadAllText(path));
+        }
+
+        // a.txt changed here ("local") and on a remote replica that had not seen this change
+        private int ApplyConflictingChange(ConflictResolutionPolicy policy, string remoteContent, bool localChange = true)
+        {
+            if (localChange)
+            {
+                File.WriteAllText(Path.Combine(root, "a.txt"), "local");
+            }
+
             var events = new CountingEvents();
             using (var provider = Open())
             {
                 Detect(provider);
                 var remote = ReplicaId.NewId();
-                var summary = JObject.Parse(JsonUtil.Serialize(provider.GetSyncParameters().Summary));
-                summary["replicas"]["1"] = JToken.Parse(JsonUtil.Serialize(remote));
-                summary["ranges"] = new JObject { { ItemId.MinValue.ToString(), new JObject { { "1", 5 } } } };
-                var batchSummary = JsonUtil.Deserialize<SyncSummary>(summary.ToString());
-
                 var bytes = Encoding.UTF8.GetBytes(remoteContent);
                 var change = new ItemChange(1, remote, 5, "a.txt")
                 {
@@ -191,15 +224,25 @@ namespace Velvarel.Tests
                     CreationVersion = new VersionElement(1, 5),
                     Size = bytes.Length,
                     Checksum = SHA1.Create().ComputeHash(bytes),
-                    ModifiedTimeUtc = DateTime.UtcNow
+                    ModifiedTimeUtc = new DateTime(636000000000000007, DateTimeKind.Utc)
                 };
-                var batch = new ChangeBatchOrdered { BatchSummary = batchSummary, IsLastBatch = true, EndingId = ItemId.MaxValue };
-                batch.Changes.Add(new ItemVersion(change.Id, change.ChangeVersion) { ItemSummary = batchSummary });
-
+                var batch = Batch(provider, change, remote, new JObject { { "1", 5 } });
                 provider.ApplyChangeBatch(batch, policy, new RemoteLoader(change, bytes), events, new NoCancel());
             }
 
             return events.Conflicts;
+        }
+
+        // a batch of one change from the remote replica (key 1), with the local replica's summary and these ticks known
+        private static ChangeBatchOrdered Batch(LocalProvider provider, ItemChange change, ReplicaId remote, JObject ticks)
+        {
+            var summary = JObject.Parse(JsonUtil.Serialize(provider.GetSyncParameters().Summary));
+            summary["replicas"]["1"] = JToken.Parse(JsonUtil.Serialize(remote));
+            summary["ranges"] = new JObject { { ItemId.MinValue.ToString(), ticks } };
+            var batchSummary = JsonUtil.Deserialize<SyncSummary>(summary.ToString());
+            var batch = new ChangeBatchOrdered { BatchSummary = batchSummary, IsLastBatch = true, EndingId = ItemId.MaxValue };
+            batch.Changes.Add(new ItemVersion(change.Id, change.ChangeVersion) { ItemSummary = batchSummary });
+            return batch;
         }
 
         private string[] Contents()

@@ -106,9 +106,17 @@ namespace Velvarel.Tests
                         case "GetSyncItem":
                             // an unknown item as an empty answer (exceptions do not cross this proxy)
                             return Items.Values.FirstOrDefault(i => i.ItemId == (ItemId)args[1]);
+                        case "GetItemMetadata":
+                            ItemMetadata atPath;
+                            return Items.TryGetValue((string)args[1], out atPath) ? atPath : null;
                         case "CreateSubFolder":
                             return Save((string)args[1], true, false, (ItemSyncInfo)args[2]);
                         case "DeleteSubFolder":
+                            if (Items.Values.Any(i => !i.IsTombstone && i.RelativePath.StartsWith((string)args[1] + "/", StringComparison.Ordinal)))
+                            {
+                                throw new InvalidOperationException("the subfolder is not empty");
+                            }
+
                             return Save((string)args[1], true, true, (ItemSyncInfo)args[3]);
                         default:
                             throw new NotSupportedException(name);
@@ -165,7 +173,44 @@ namespace Velvarel.Tests
         }
 
         [Fact]
+        public void ADeletedFolderGoesAfterItsContents()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "a", "b"));
+            engine.Synchronize(SyncDirection.Both);
+
+            Directory.Delete(Path.Combine(root, "a"), true);
+            engine.Synchronize(SyncDirection.Upload);
+
+            Assert.True(cloud.Items["a/b"].IsTombstone);
+            Assert.True(cloud.Items["a"].IsTombstone);
+        }
+
+        [Fact]
+        public void ALocalItemOnACloudItemItNeverSawIsAConflict()
+        {
+            AddOtherNodesItem(false);
+            Directory.CreateDirectory(Path.Combine(root, "c"));
+            var conflicts = 0;
+            engine.ItemConflicting += (o, e) => conflicts++;
+
+            engine.Synchronize(SyncDirection.Upload);
+
+            Assert.False(cloud.Items["c"].IsSubFolder);
+            Assert.Equal(1, conflicts);
+        }
+
+        [Fact]
         public void CloudFoldersComeDown()
+        {
+            AddOtherNodesItem(true);
+
+            Assert.Equal(SyncTerminationReason.None, engine.Synchronize(SyncDirection.Download));
+
+            Assert.True(Directory.Exists(Path.Combine(root, "c")));
+        }
+
+        // "c", made by another node
+        private void AddOtherNodesItem(bool subfolder)
         {
             var otherNode = ReplicaId.NewId();
             lock (cloud)
@@ -173,14 +218,10 @@ namespace Velvarel.Tests
                 cloud.Knowledge.Union(new SyncSummary(otherNode, 1));
                 cloud.Items["c"] = new ItemMetadata
                 {
-                    RelativePath = "c", IsSubFolder = true, ItemId = new ItemId(1, otherNode, 1),
+                    RelativePath = "c", IsSubFolder = subfolder, Size = subfolder ? (long?)null : 1, ItemId = new ItemId(1, otherNode, 1),
                     CreationVersion = new VersionElement(0, 1), ChangeVersion = new VersionElement(0, 1)
                 };
             }
-
-            Assert.Equal(SyncTerminationReason.None, engine.Synchronize(SyncDirection.Download));
-
-            Assert.True(Directory.Exists(Path.Combine(root, "c")));
         }
     }
 }

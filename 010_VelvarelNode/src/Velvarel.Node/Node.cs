@@ -355,7 +355,7 @@ namespace Velvarel.Node.Api
                 PerformCreate();
             }
 
-            configuration.Save();
+            configuration.Save(ConfigurationSaveMode.Full);
 
             var error = false;
             error |= !SyncService.ApplySettings(this.CloudClient);
@@ -366,7 +366,7 @@ namespace Velvarel.Node.Api
                 PerformUpdate();
             }
 
-            configuration.Save();
+            configuration.Save(ConfigurationSaveMode.Full);
 
             return !error;
         }

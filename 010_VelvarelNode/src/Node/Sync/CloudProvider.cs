@@ -94,43 +94,17 @@ namespace Velvarel.Node.Sync
             ThrowIfDisposed();
             SyncSummary cloudSummary = GetSyncParameters().Summary;
 
+            // A deleted subfolder goes last, deepest first, once its deleted contents are gone from the cloud folder
+            var delayedSubfolderDeletes = new List<ItemVersion>();
             foreach (ItemVersion item in batch.Changes)
             {
-                if (cancelled)
-                {
-                    throw new OperationCanceledException("cloud provider apply change batch cancelled");
-                }
+                ApplyItem(item, batch, cloudSummary, policy, loader, events, syncCancelToken, delayedSubfolderDeletes);
+            }
 
-                var job = new ItemApplyJob { ItemMetadata = item };
-                try
-                {
-                    job.SourceItem = loader.GetItem(item, null, true);
-                    events.OnItemApplying(new ItemApplyingEventArgs(job.SourceItem));
-
-                    if (ApplyChange(job.SourceItem, item, cloudSummary, batch.BatchSummary, policy, loader, events))
-                    {
-                        events.OnItemApplied(new ItemAppliedEventArgs(job.SourceItem));
-                    }
-                }
-                catch (Exception ex)
-                {
-                    if (ExceptionUtil.IsFatal(ex))
-                    {
-                        throw;
-                    }
-
-                    job.Failure = ex;
-                    var skipped = job.SourceItem ?? new ItemChange { Id = item.Id, ChangeVersion = item.ChangeVersion };
-                    var reason = ex is ItemChangedException || ex is VelvarelClientException ? SkipReason.ChangedOnSource : SkipReason.IOError;
-                    events.OnItemSkipped(new ItemSkippedEventArgs(skipped, reason, ex));
-                    batch.BatchSummary.Exclude(item.Id);
-
-                    var termination = syncTerminationHelper.ShouldTerminate(job, Log, ref cloudControlErrorCount);
-                    if (termination != SyncTerminationReason.Continue)
-                    {
-                        syncCancelToken.Cancel(termination, null);
-                    }
-                }
+            delayedSubfolderDeletes.Reverse();
+            foreach (ItemVersion item in delayedSubfolderDeletes)
+            {
+                ApplyItem(item, batch, cloudSummary, policy, loader, events, syncCancelToken, null);
             }
 
             if (!cancelled)
@@ -139,10 +113,56 @@ namespace Velvarel.Node.Sync
             }
         }
 
+        private void ApplyItem(ItemVersion item, ChangeBatchOrdered batch, SyncSummary cloudSummary, ConflictResolutionPolicy policy, IFileLoader loader, SyncEvents events, ISyncCancel syncCancelToken, List<ItemVersion> delayedSubfolderDeletes)
+        {
+            if (cancelled)
+            {
+                throw new OperationCanceledException("cloud provider apply change batch cancelled");
+            }
+
+            var job = new ItemApplyJob { ItemMetadata = item };
+            try
+            {
+                job.SourceItem = loader.GetItem(item, null, true);
+                if (delayedSubfolderDeletes != null && job.SourceItem.IsSubFolder && job.SourceItem.IsTombstone)
+                {
+                    delayedSubfolderDeletes.Add(item);
+                    return;
+                }
+
+                events.OnItemApplying(new ItemApplyingEventArgs(job.SourceItem));
+
+                if (ApplyChange(job.SourceItem, item, cloudSummary, batch.BatchSummary, policy, loader, events))
+                {
+                    events.OnItemApplied(new ItemAppliedEventArgs(job.SourceItem));
+                }
+            }
+            catch (Exception ex)
+            {
+                if (ExceptionUtil.IsFatal(ex))
+                {
+                    throw;
+                }
+
+                job.Failure = ex;
+                var skipped = job.SourceItem ?? new ItemChange { Id = item.Id, ChangeVersion = item.ChangeVersion };
+                var reason = ex is ItemChangedException || ex is VelvarelClientException ? SkipReason.ChangedOnSource : SkipReason.IOError;
+                events.OnItemSkipped(new ItemSkippedEventArgs(skipped, reason, ex));
+                batch.BatchSummary.Exclude(item.Id);
+
+                var termination = syncTerminationHelper.ShouldTerminate(job, Log, ref cloudControlErrorCount);
+                if (termination != SyncTerminationReason.Continue)
+                {
+                    syncCancelToken.Cancel(termination, null);
+                }
+            }
+        }
+
         /// <returns>Whether the change was written to the cloud folder.</returns>
         private bool ApplyChange(ItemChange source, ItemVersion item, SyncSummary cloudSummary, SyncSummary batchSummary, ConflictResolutionPolicy policy, IFileLoader loader, SyncEvents events)
         {
-            ItemChange target = GetCloudItem(source.Id);
+            // the cloud's item at the same path, as the local side takes its target: a changed file has a new item id
+            ItemChange target = GetCloudItem(source.RelativePath);
             var outcome = SyncChangeApplier.GetChangeOutcome(batchSummary, source, cloudSummary, target, policy);
             Log.DebugFormat("Change outcome is '{0}' for cloud folder {1}, source = {2}, cloud = {3}", outcome, folderId, source, target);
 
@@ -190,7 +210,7 @@ namespace Velvarel.Node.Sync
                     CloudControl.EndSaveTombstone(CloudControl.BeginSaveTombstone(folderId, source.RelativePath, source.IsSubFolder, syncInfo, null, null));
                     return true;
                 case ChangeOutcome.ReplaceMetadata:
-                    CloudControl.EndUpdateSyncItem(CloudControl.BeginUpdateSyncItem(folderId, source.Id, syncInfo, null, null));
+                    CloudControl.EndUpdateSyncItem(CloudControl.BeginUpdateSyncItem(folderId, target.Id, syncInfo, null, null));
                     return true;
                 default:
                     events.OnItemConflicting(new ItemConflictingEventArgs(source));
@@ -215,11 +235,11 @@ namespace Velvarel.Node.Sync
             }
         }
 
-        private ItemChange GetCloudItem(ItemId id)
+        private ItemChange GetCloudItem(string relativePath)
         {
             try
             {
-                return ToItemChange(CloudControl.EndGetSyncItem(CloudControl.BeginGetSyncItem(folderId, id, null, null)));
+                return ToItemChange(CloudControl.EndGetItemMetadata(CloudControl.BeginGetItemMetadata(folderId, relativePath, false, true, false, null, null)));
             }
             catch (RestfulException e)
             {

@@ -490,6 +490,7 @@ namespace Velvarel.Node.Sync
                 CreateParentFolders(item);
 
                 File.SetLastWriteTimeUtc(sourceFile, item.ModifiedTimeUtc.Value);
+                item.ModifiedTimeUtc = File.GetLastWriteTimeUtc(sourceFile); // as precise as the file system keeps it
                 File.Move(sourceFile, newFile);
 
                 return SyncFolderItemApplyStatus.Committed;
@@ -531,6 +532,7 @@ namespace Velvarel.Node.Sync
                         File.Replace(updatePath, existingPath, null);
 
                         File.SetLastWriteTimeUtc(existingPath, sourceItem.ModifiedTimeUtc.Value);
+                        sourceItem.ModifiedTimeUtc = File.GetLastWriteTimeUtc(existingPath);
 
                         return SyncFolderItemApplyStatus.Committed;
                     }
@@ -653,6 +655,7 @@ namespace Velvarel.Node.Sync
                         {
                             File.Move(winner, loser);
                             File.SetLastWriteTimeUtc(loser, winningItem.ModifiedTimeUtc.Value);
+                            winningItem.ModifiedTimeUtc = File.GetLastWriteTimeUtc(loser);
                         }
 
                         DetectLoserItem(conflictingRelativePath, conflictingLocalPath);
@@ -697,6 +700,7 @@ namespace Velvarel.Node.Sync
             try
             {
                 File.SetLastWriteTimeUtc(existingPath, sourceItem.ModifiedTimeUtc.Value);
+                sourceItem.ModifiedTimeUtc = File.GetLastWriteTimeUtc(existingPath);
                 return SyncFolderItemApplyStatus.Committed;
             }
             catch (FileNotFoundException ex)
@@ -746,6 +750,7 @@ namespace Velvarel.Node.Sync
                 {
                     File.Move(newFile, existingItemPath);
                     File.SetLastWriteTimeUtc(existingItemPath, newItem.ModifiedTimeUtc.Value);
+                    newItem.ModifiedTimeUtc = File.GetLastWriteTimeUtc(existingItemPath);
                 }
 
                 return SyncFolderItemApplyStatus.Committed;
@@ -789,11 +794,12 @@ namespace Velvarel.Node.Sync
                 using (
                     var stream = File.Open(existingPath, FileMode.Open, FileAccess.Write, FileShare.Delete,
                         4096,
-                        FileOptions.DeleteOnClose))
+                        FileOptions.None))
                 {
                     var info = new FileInfo(existingPath);
                     if (info.LastWriteTimeUtc == existingItem.ModifiedTimeUtc)
                     {
+                        File.Delete(existingPath); // not on close: a file changed since it was detected stays
                         return SyncFolderItemApplyStatus.Committed;
                     }
                     events.OnItemSkipped(new ItemSkippedEventArgs(sourceItem, SkipReason.ChangedOnTarget));

@@ -36,9 +36,9 @@ namespace Velvarel.Node.Web.Resources
         public const string Contribution_Port_Configured_Instructions = "The contribution port was opened on your router.";
         public const string Contribution_Port_Internal_Network_Instructions = "This device is on an internal network: forward the port on your router to this device (see {0}).";
         public const string Contribution_Port_Required_Instructions = "The contribution port must be reachable from the internet: forward it on your router (see {0}).";
-        public const string Contribution_Step1 = "Step 1: choose the contribution folder";
-        public const string Contribution_Step2 = "Step 2: choose the port";
-        public const string Contribution_Step3 = "Step 3: test the port";
+        public const string Contribution_Step1 = "choose the contribution port.";
+        public const string Contribution_Step2 = "forward that port on your router to this device.";
+        public const string Contribution_Step3 = "test that the port is reachable from the internet.";
         public const string Contribution_Title = "Contribution settings";
         public const string CreateNew = "Create new";
         public const string Customer = "Customer";

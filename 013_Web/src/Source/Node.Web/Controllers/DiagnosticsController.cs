@@ -10,7 +10,7 @@ namespace Velvarel.Node.Web.Controllers
     {
         public ActionResult Index()
         {
-            DiagnosticsViewModel viewData = new DiagnosticsViewModel();
+            DiagnosticsViewModel viewData = new DiagnosticsViewModel { DatasetSizeFreeQuota = DatasetSizeFreeQuota, ThrottleConstants = ThrottleConstants };
             viewData.LoadFromNode(Node, "diagnostics", CompletedStep, IsOobe());
 
             var syncMetrics = Node.SyncService.GetSyncMetrics() ?? new SyncServiceMetrics();
@@ -41,7 +41,7 @@ namespace Velvarel.Node.Web.Controllers
         [NoCache]
         public JsonResult GetMetrics()
         {
-            var viewData = new DiagnosticsViewModel();
+            var viewData = new DiagnosticsViewModel { DatasetSizeFreeQuota = DatasetSizeFreeQuota, ThrottleConstants = ThrottleConstants };
             viewData.LoadFromNode(Node, string.Empty, CompletedStep, IsOobe());
 
             var syncMetrics = Node.SyncService.GetSyncMetrics() ?? new SyncServiceMetrics();

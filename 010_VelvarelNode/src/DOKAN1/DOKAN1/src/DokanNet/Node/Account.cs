@@ -281,7 +281,7 @@ namespace Velvarel.Node.Api
             if (nodeSettings != null)
             {
                 nodeSettings.UserIdCache = userId.ToString();
-                configuration.Save();
+                configuration.Save(System.Configuration.ConfigurationSaveMode.Full);
             }
         }
 

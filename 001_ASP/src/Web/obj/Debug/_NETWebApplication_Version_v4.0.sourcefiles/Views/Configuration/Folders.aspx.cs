@@ -446,7 +446,7 @@ namespace ASP {
             
             #line default
             #line hidden
-            __w.Write("');\r\n                    },\r\n                    200: function(response, statusText, xhr, form)\r\n                    {\r\n                        $.unblockUI();\r\n                        enableButton(submitButtonId);\r\n                        if (response.StatusCode != \'200\') {\r\n                            OpenModalDialog(response.ModalContent, 490).addClass(\'basicDialog\');\r\n                            wireVelvarelButton(\'okButton\', \'");
+            __w.Write("');\r\n                    },\r\n                    200: function(response, statusText, xhr, form)\r\n                    {\r\n                        $.unblockUI();\r\n                        enableButton(submitButtonId);\r\n                        if (response.message) {\r\n                            OpenModalDialog(response.message, 490).addClass(\'basicDialog\');\r\n                            wireVelvarelButton(\'okButton\', \'");
             
             #line 76 "C:\Dev\Sites50\Web\Views\Configuration\Folders.aspx"
                                        __w.Write(@_.Ok);
@@ -454,7 +454,7 @@ namespace ASP {
             
             #line default
             #line hidden
-            __w.Write("\', response.StatusCode);\r\n                    }\r\n                    else {\r\n                        ResponseRedirect(response.Redirect);\r\n                    }\r\n                }\r\n            });\r\n        });\r\n    </script>\r\n");
+            __w.Write("\', response.status);\r\n                    }\r\n                    else {\r\n                        ResponseRedirect(response.url);\r\n                    }\r\n                }\r\n                }\r\n            });\r\n        });\r\n    </script>\r\n");
         }
 
         [global::System.Diagnostics.DebuggerNonUserCode()]
@@ -567,7 +567,7 @@ namespace ASP {
             
             #line default
             #line hidden
-            __w.Write("\r\n            </div>\r\n        </div>\r\n    </div>\r\n\r\n    <!-- End AddCloudFolder Form -->\r\n");
+            __w.Write("\r\n            </div>\r\n        </div>\r\n    </div>\r\n\r\n    <!-- End AddCloudFolder Form -->\r\n<form id=\"foldersForm\" action=\"/Configuration/PostFolders\" method=\"post\">\r\n    <h2>");
             __w.Write(@_.Folders_Title);
             __w.Write("</h2>\r\n        ");
 
