@@ -4,13 +4,10 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
-using System.Text;
-using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
@@ -36,13 +33,13 @@ namespace Velvarel.Tests
     [Collection("CurrentDirectory")]
     public sealed class WebConfigurationTests : IDisposable
     {
-        private readonly HttpListener cloud = new HttpListener();
+        private readonly FakeCloud cloud;
         // the JSON serializer a CloudControlClient speaks, with its converters
         private readonly JsonSerializer json = (JsonSerializer)typeof(RestfulClient).GetField("jsonSerializer", BindingFlags.NonPublic | BindingFlags.Instance)
             .GetValue(new CloudControlClient(new Uri("http://127.0.0.1/"), string.Empty, string.Empty));
         private readonly List<Customer> customers = new List<Customer>();
         private readonly List<CloudNode> nodes = new List<CloudNode>();
-        private readonly string cloudUrl = string.Format("http://127.0.0.1:{0}/", WebUiHost.FreePort());
+        private readonly string cloudUrl;
         private readonly string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         private readonly string previousDirectory = Environment.CurrentDirectory;
         private readonly FakeSession session = new FakeSession();
@@ -50,9 +47,8 @@ namespace Velvarel.Tests
 
         public WebConfigurationTests()
         {
-            cloud.Prefixes.Add(cloudUrl);
-            cloud.Start();
-            new Thread(ServeCloud) { IsBackground = true }.Start();
+            cloud = new FakeCloud(json, 404, Answer);
+            cloudUrl = cloud.Url;
 
             // node.config and oobe.txt live in the current directory; NodeSettings caches the one it read first
             Directory.CreateDirectory(directory);
@@ -71,7 +67,7 @@ namespace Velvarel.Tests
 
         public void Dispose()
         {
-            cloud.Close();
+            cloud.Dispose();
             Environment.CurrentDirectory = previousDirectory;
             Directory.Delete(directory, true);
         }
@@ -170,7 +166,7 @@ namespace Velvarel.Tests
         public void PortTestAndPortMappingGoThroughTheCloudAndThePortMapper()
         {
             General("self", null);
-            int port = WebUiHost.FreePort();
+            int port = FakeCloud.FreePort();
             Assert.Equal(true, ((JsonResult)Call(new ConfigurationController(), "TestPort", c => c.TestPort(port))).Data);
 
             // the port mapper of pelbevia, over IPC
@@ -284,71 +280,48 @@ namespace Velvarel.Tests
         }
 
         // The cloud control calls the pages make: sign in, user, customers, nodes, echo and the port test.
-        private void ServeCloud()
+        private object Answer(HttpListenerContext context, string[] path, string call)
         {
-            while (cloud.IsListening)
+            object answer = null;
+            lock (nodes)
             {
-                HttpListenerContext context;
-                try
+                if (call == "POST Session")
+                    answer = cloud.Read<Session>(context);
+                else if (call == "GET User")
+                    answer = new User { Id = userId, Email = path[1], Activated = true, ManagerOrganization = new Organization { Id = userId, Type = OrganizationType.manager } };
+                else if (call == "GET Node" && path.Length > 1 && path[1] == "ThrottleConstants")
+                    answer = new ThrottleConstants { BpsPerContributionByte = 1e-6, MinimumBitRate = 256000, MinimumPledge = 1L << 30 };
+                else if (path[0] == "Node" && path.Length > 1 && path[1] == "TestPortForwarding")
+                    answer = new NodeConnectivityTestResult { TestResult = Answers(context.Request.QueryString["endPoint"]) ? NodeTestResult.Open : NodeTestResult.Failed };
+                else if (call == "GET Node")
+                    answer = nodes;
+                else if (call == "POST Node" || call == "PUT Node")
                 {
-                    context = cloud.GetContext();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-
-                string[] path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
-                string call = context.Request.HttpMethod + " " + path[0];
-                object answer = null;
-                lock (nodes)
-                {
-                    if (call == "POST Session")
-                        answer = Read<Session>(context);
-                    else if (call == "GET User")
-                        answer = new User { Id = userId, Email = path[1], Activated = true, ManagerOrganization = new Organization { Id = userId, Type = OrganizationType.manager } };
-                    else if (call == "GET Node" && path.Length > 1 && path[1] == "ThrottleConstants")
-                        answer = new ThrottleConstants { BpsPerContributionByte = 1e-6, MinimumBitRate = 256000, MinimumPledge = 1L << 30 };
-                    else if (path[0] == "Node" && path.Length > 1 && path[1] == "TestPortForwarding")
-                        answer = new NodeConnectivityTestResult { TestResult = Answers(context.Request.QueryString["endPoint"]) ? NodeTestResult.Open : NodeTestResult.Failed };
-                    else if (call == "GET Node")
-                        answer = nodes;
-                    else if (call == "POST Node" || call == "PUT Node")
+                    var node = cloud.Read<CloudNode>(context);
+                    if (call == "POST Node")
                     {
-                        var node = Read<CloudNode>(context);
-                        if (call == "POST Node")
-                        {
-                            node.Id = OverlayId.Random();
-                            node.SecretKey = OverlayId.Random();
-                        }
+                        node.Id = OverlayId.Random();
+                        node.SecretKey = OverlayId.Random();
+                    }
 
-                        nodes.RemoveAll(n => n.Id == node.Id);
-                        nodes.Add(node);
-                        answer = node;
-                    }
-                    else if (call == "GET Customer")
-                        answer = customers;
-                    else if (call == "POST Customer")
-                    {
-                        var customer = Read<Customer>(context);
-                        customer.Id = OverlayId.Random();
-                        customers.Add(customer);
-                        answer = customer;
-                    }
-                    else if (call == "GET Echo")
-                        answer = new EchoResult { EndPoint = context.Request.RemoteEndPoint };
+                    nodes.RemoveAll(n => n.Id == node.Id);
+                    nodes.Add(node);
+                    answer = node;
                 }
-
-                var body = new StringWriter();
-                if (answer != null)
-                    json.Serialize(body, answer);
-                byte[] bytes = Encoding.UTF8.GetBytes(body.ToString());
-                context.Response.StatusCode = answer == null ? 404 : 200;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                else if (call == "GET Customer")
+                    answer = customers;
+                else if (call == "POST Customer")
+                {
+                    var customer = cloud.Read<Customer>(context);
+                    customer.Id = OverlayId.Random();
+                    customers.Add(customer);
+                    answer = customer;
+                }
+                else if (call == "GET Echo")
+                    answer = new EchoResult { EndPoint = context.Request.RemoteEndPoint };
             }
+
+            return answer;
         }
 
         /// <summary>Whether the end point answers HTTP at /Stats, as the port test's page there does.</summary>
@@ -363,12 +336,6 @@ namespace Velvarel.Tests
             {
                 return e.Response != null;
             }
-        }
-
-        private T Read<T>(HttpListenerContext context)
-        {
-            using (var reader = new JsonTextReader(new StreamReader(context.Request.InputStream)))
-                return json.Deserialize<T>(reader);
         }
 
         private sealed class FakeHttpContext : HttpContextBase

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Velvarel.Control.Client.Model;
 using Velvarel.Core;
@@ -17,8 +15,7 @@ namespace Velvarel.Tests
     /// <summary>The built web app (out/web) hosted as raltazo hosts it, signing in to a small fake cloud control.</summary>
     public sealed class WebUiHost : IDisposable
     {
-        private readonly HttpListener cloud = new HttpListener();
-        private readonly JsonSerializer json = JsonUtil.Create();
+        private readonly FakeCloud cloud;
         private readonly Dictionary<string, User> users = new Dictionary<string, User>();
         private readonly AspNetServer server;
         private readonly string directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
@@ -26,11 +23,10 @@ namespace Velvarel.Tests
 
         public WebUiHost()
         {
+            JsonSerializer json = JsonUtil.Create();
             json.Converters.Add(new OverlayIdConverter()); // as CloudControlClient adds it
-            string cloudUrl = string.Format("http://127.0.0.1:{0}/", FreePort());
-            cloud.Prefixes.Add(cloudUrl);
-            cloud.Start();
-            new Thread(ServeCloud) { IsBackground = true }.Start();
+            cloud = new FakeCloud(json, 401, Answer);
+            string cloudUrl = cloud.Url;
 
             // a copy of out/web whose ControlUrl is the fake; node.config and oobe.txt go to the current directory
             string built = Path.Combine(Path.GetDirectoryName(typeof(WebUiHost).Assembly.Location), "..", "..", "out", "web");
@@ -40,7 +36,7 @@ namespace Velvarel.Tests
             File.WriteAllText(config, File.ReadAllText(config).Replace("http://127.0.0.1:8090/", cloudUrl));
             Environment.CurrentDirectory = directory;
 
-            Url = string.Format("http://127.0.0.1:{0}/", FreePort());
+            Url = string.Format("http://127.0.0.1:{0}/", FakeCloud.FreePort());
             server = new AspNetServer(Url, "/", web);
             server.Start();
         }
@@ -58,18 +54,9 @@ namespace Velvarel.Tests
         {
             server.Stop();
             server.Close();
-            cloud.Close();
+            cloud.Dispose();
             Environment.CurrentDirectory = previousDirectory;
             Directory.Delete(directory, true);
-        }
-
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private static void CopyTree(string from, string to)
@@ -82,75 +69,43 @@ namespace Velvarel.Tests
         }
 
         // The calls sign in, registration and the welcome-back check make.
-        private void ServeCloud()
+        private object Answer(HttpListenerContext context, string[] path, string call)
         {
-            while (cloud.IsListening)
+            object answer = null;
+            lock (users)
             {
-                HttpListenerContext context;
-                try
+                User user;
+                if (call == "POST Session")
                 {
-                    context = cloud.GetContext();
+                    var session = cloud.Read<Session>(context);
+                    if (users.TryGetValue(session.Email ?? string.Empty, out user) && user.Activated && user.Password == session.Password)
+                        answer = session;
                 }
-                catch (Exception)
+                else if (call == "POST Organization")
                 {
-                    return;
+                    var organization = cloud.Read<Organization>(context);
+                    if (!users.TryGetValue(organization.User.Email, out user))
+                        users[organization.User.Email] = user = new User { Id = OverlayId.Random(), Email = organization.User.Email };
+                    answer = new Organization { Type = OrganizationType.manager, User = user };
                 }
-
-                string[] path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
-                string call = context.Request.HttpMethod + " " + path[0];
-                object answer = null;
-                lock (users)
+                else if (call == "POST User" && path.Length == 3 && path[2] == "Activate" && users.TryGetValue(path[1], out user))
                 {
-                    User user;
-                    if (call == "POST Session")
-                    {
-                        var session = Read<Session>(context);
-                        if (users.TryGetValue(session.Email ?? string.Empty, out user) && user.Activated && user.Password == session.Password)
-                            answer = session;
-                    }
-                    else if (call == "POST Organization")
-                    {
-                        var organization = Read<Organization>(context);
-                        if (!users.TryGetValue(organization.User.Email, out user))
-                            users[organization.User.Email] = user = new User { Id = OverlayId.Random(), Email = organization.User.Email };
-                        answer = new Organization { Type = OrganizationType.manager, User = user };
-                    }
-                    else if (call == "POST User" && path.Length == 3 && path[2] == "Activate" && users.TryGetValue(path[1], out user))
-                    {
-                        var request = Read<User>(context);
-                        user.Password = request.Password;
-                        user.Activated = true;
-                        answer = user;
-                    }
-                    else if (call == "GET User" && users.TryGetValue(path[1], out user))
-                    {
-                        answer = new User { Id = user.Id, Email = user.Email, Activated = user.Activated, ManagerOrganization = new Organization { Type = OrganizationType.manager } };
-                    }
-                    else if (call == "GET Node" && path[1] == "ThrottleConstants")
-                    {
-                        answer = new ThrottleConstants { BpsPerContributionByte = 1e-6, MinimumBitRate = 256000, MinimumPledge = 1L << 30 };
-                    }
+                    var request = cloud.Read<User>(context);
+                    user.Password = request.Password;
+                    user.Activated = true;
+                    answer = user;
                 }
-
-                var body = new StringWriter();
-                if (answer != null)
-                    json.Serialize(body, answer);
-                byte[] bytes = Encoding.UTF8.GetBytes(body.ToString());
-                context.Response.StatusCode = answer == null ? 401 : 200;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                else if (call == "GET User" && users.TryGetValue(path[1], out user))
+                {
+                    answer = new User { Id = user.Id, Email = user.Email, Activated = user.Activated, ManagerOrganization = new Organization { Type = OrganizationType.manager } };
+                }
+                else if (call == "GET Node" && path[1] == "ThrottleConstants")
+                {
+                    answer = new ThrottleConstants { BpsPerContributionByte = 1e-6, MinimumBitRate = 256000, MinimumPledge = 1L << 30 };
+                }
             }
-        }
 
-        private T Read<T>(HttpListenerContext context)
-        {
-            var body = new MemoryStream(); // read to its end first, as a chunked body only ends there
-            context.Request.InputStream.CopyTo(body);
-            body.Position = 0;
-            using (var reader = new JsonTextReader(new StreamReader(body)))
-                return json.Deserialize<T>(reader);
+            return answer;
         }
     }
 
