@@ -58,15 +58,28 @@ namespace Velvarel.Core
 
         public static void Write(ModelWriter writer, byte[] bytes)
         {
+            WriteStruct(writer, OrZero(bytes));
+        }
+
+        public static byte[] Read(ModelReader reader)
+        {
+            byte[] bytes = ReadStruct(reader);
+            return bytes == null ? null : Copy(bytes, 0);
+        }
+
+        /// <summary>The model form of an id of any length: a struct holding its bytes in field 1.</summary>
+        public static void WriteStruct(ModelWriter writer, byte[] bytes)
+        {
             writer.WriteStructBegin(new ModelStruct());
             writer.WriteFieldBegin(new ModelField("id", 1, ModelType.Bytes));
-            writer.WriteBytes(OrZero(bytes));
+            writer.WriteBytes(bytes);
             writer.WriteFieldEnd();
             writer.WriteFieldStop();
             writer.WriteStructEnd();
         }
 
-        public static byte[] Read(ModelReader reader)
+        /// <summary>Reads what <see cref="WriteStruct"/> writes; null when the struct has no field 1.</summary>
+        public static byte[] ReadStruct(ModelReader reader)
         {
             byte[] bytes = null;
             reader.ReadStructBegin();
@@ -77,7 +90,7 @@ namespace Velvarel.Core
                     break;
 
                 if (field.Id == 1 && field.Type == ModelType.Bytes)
-                    bytes = Copy(reader.ReadBytes(), 0);
+                    bytes = reader.ReadBytes();
                 else
                     reader.Skip(field.Type);
 

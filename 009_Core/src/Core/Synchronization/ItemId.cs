@@ -128,31 +128,14 @@ namespace Velvarel.Core.Synchronization
 
         public void Read(ModelReader reader)
         {
-            reader.ReadStructBegin();
-            while (true)
-            {
-                var field = reader.ReadFieldBegin();
-                if (field.Type == ModelType.Stop)
-                    break;
-
-                if (field.Id == 1 && field.Type == ModelType.Bytes)
-                    this = new ItemId(reader.ReadBytes());
-                else
-                    reader.Skip(field.Type);
-
-                reader.ReadFieldEnd();
-            }
-            reader.ReadStructEnd();
+            byte[] bytes = IdBytes.ReadStruct(reader);
+            if (bytes != null)
+                this = new ItemId(bytes);
         }
 
         public void Write(ModelWriter writer)
         {
-            writer.WriteStructBegin(new ModelStruct());
-            writer.WriteFieldBegin(new ModelField("id", 1, ModelType.Bytes));
-            writer.WriteBytes(GetBytes());
-            writer.WriteFieldEnd();
-            writer.WriteFieldStop();
-            writer.WriteStructEnd();
+            IdBytes.WriteStruct(writer, GetBytes());
         }
     }
 }
