@@ -165,7 +165,7 @@ __ctrl.SetRenderMethodDelegate(new System.Web.UI.RenderMethod(__RenderContent3))
 #line default
 #line hidden
             @__w.Write("\');\r\n\r\n        $.validator.addMethod(\"notASyncFolder\", function (value, element, set) {\r\n" +
-                    "            return jQuery.inArray(value, set);\r\n        }, \'");
+                    "            return jQuery.inArray(value, set) === -1;\r\n        }, \'");
             
             #line 87 "..\..\Configuration\ContributionSettings.aspx"
                                                             @__w.Write(Velvarel.Node.Web.Resources._.ValidatorMessage_NoSyncOverlap);
