@@ -293,7 +293,17 @@ namespace Velvarel.Control.Client.Pipeline.Upload
 
         public void Cancel()
         {
-            this.SetState(State.Cancelled);
+            lock (this.guard)
+            {
+                if (this.state == State.Succeeded || this.state == State.Failed)
+                {
+                    this.context.BlockUploadCancelled(this.BlockNumber); // A file that failed meanwhile stops waiting for this block.
+                    return; // Nothing to cancel.
+                }
+
+                this.SetState(State.Cancelled);
+            }
+
             this.CancelFragments();
 
             lock (this.guard)
