@@ -37,6 +37,7 @@ namespace Velvarel.Control.Client.Model
             this.DownloadItemsDetected = other.DownloadItemsDetected;
             this.DownloadItemsSkipped = other.DownloadItemsSkipped;
 
+            this.FilesInProgressCount = other.FilesInProgressCount;
             this.FilesInProgress = (other.FilesInProgress == null) ? null : new List<FileInProgress>(other.FilesInProgress);
 
             this.LastReportedTime = other.LastReportedTime;
