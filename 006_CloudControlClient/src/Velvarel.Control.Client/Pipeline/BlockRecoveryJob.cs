@@ -294,7 +294,7 @@ namespace Velvarel.Control.Client.Pipeline
                 if (blockDownloadJob.CurrentState == BlockDownloadJob.State.Succeeded)
                 {
                     this.SetState(State.Reassembling);
-                    downloadEvents.Add(new SingleDeferredEvent<BlockDownloadJob>(stageManager.BlockReassembleStage, blockDownloadJob));
+                    downloadEvents.Add(this.BlockDownloadReassembled(blockDownloadJob.BlockNumber));
                 }
                 else if (blockDownloadJob.CurrentState == BlockDownloadJob.State.Failed)
                 {
@@ -324,7 +324,8 @@ namespace Velvarel.Control.Client.Pipeline
 
             lock (this.guard)
             {
-                if (this.CurrentState != State.Downloading)
+                if (this.CurrentState != State.Downloading &&
+                    this.CurrentState != State.Reassembling)
                 {
                     return null;
                 }
