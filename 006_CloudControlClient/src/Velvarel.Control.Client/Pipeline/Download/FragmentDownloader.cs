@@ -158,6 +158,8 @@ namespace Velvarel.Control.Client.Pipeline.Download
                                 {
                                     RateLimitedStage.IncrementFailedCount();
                                 }
+
+                                throw;
                             }
                         }
                     }
