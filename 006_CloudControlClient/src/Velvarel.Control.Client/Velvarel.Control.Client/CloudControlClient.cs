@@ -1271,7 +1271,7 @@ namespace Velvarel.Control.Client
         public IAsyncResult BeginChangeOrganizationPassword(string currentPassword, string newPassword,
           string confirmPassword, AsyncCallback callback, object state)
         {
-            string path = BuildUrl("/Organization/DoChangePassword", string.Format("currentPassword={0}&newPassword={1}&confirmPassword={2}", currentPassword, newPassword, confirmPassword));
+            string path = BuildUrl("/Organization/DoChangePassword", string.Format("currentPassword={0}&newPassword={1}&confirmPassword={2}", Uri.EscapeDataString(currentPassword ?? string.Empty), Uri.EscapeDataString(newPassword ?? string.Empty), Uri.EscapeDataString(confirmPassword ?? string.Empty)));
             return BeginRequest<Organization, Organization>(
                 "POST", baseUriSecure, path, null, true, false, callback, state, false, Format.Json);
         }
@@ -1286,7 +1286,7 @@ namespace Velvarel.Control.Client
 
         public IAsyncResult BeginResetOrganizationPassword(string email, AsyncCallback callback, object state)
         {
-            string path = BuildUrl("/Organization/DoResetAndRetrievePassword", string.Format("email={0}", email));
+            string path = BuildUrl("/Organization/DoResetAndRetrievePassword", string.Format("email={0}", Uri.EscapeDataString(email ?? string.Empty)));
             return BeginRequest<Organization, Organization>(
                 "POST", baseUriSecure, path, null, false, false, callback, state, false, Format.Json);
         }
