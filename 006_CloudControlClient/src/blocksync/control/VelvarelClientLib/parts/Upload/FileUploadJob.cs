@@ -80,11 +80,12 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                     return null;
             }
 
-            OrderedBlockHashes.Add(null);
             var job = new BlockUploadJob(this, number, size, offset, format, validationHash, BlockCache, StageManager);
 
             lock (Guard)
             {
+                while (OrderedBlockHashes.Count <= number)
+                    OrderedBlockHashes.Add(null);
                 PendingBlocks.Add(number, job);
             }
 
