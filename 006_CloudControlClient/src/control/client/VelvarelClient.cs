@@ -1208,33 +1208,33 @@ namespace Velvarel.Control.Client
                 // based on outer.AsyncResult.
                 var jobOuter = new AsyncResult(outer.Callback);
                 var fileUploadJob = new FileUploadJob(this.cloudClient, folder.Id, folder.EncryptionKey, uploadItem, uploadToken, getSource, blockValidationHashes, jobOuter, this.UploadFileCache, StageManager, this);
-                StageManager.RegisterCancelableJob(jobOuter, fileUploadJob);
-                StageManager.FragmentUploadGenerationStage.BeginEnqueueBlocking(fileUploadJob, outer.Callback, null);
-
                 string tokenKey = folder.Id + remoteRelativePath;
                 lock (this.uploadTokens)
                 {
                     this.uploadTokens.Add(tokenKey, jobOuter);
                 }
 
-                yield return null;
-                var item = outer.DequeueAsyncResult();
-
-                // the job may finish (e.g. when cancelled) before the enqueue completes; wait for the other callback.
-                if (!ReferenceEquals(item, jobOuter))
-                {
-                    StageManager.FragmentUploadGenerationStage.EndEnqueueBlocking(item);
-                    yield return null;
-                    outer.DequeueAsyncResult();
-                }
-                else
-                {
-                    yield return null;
-                    StageManager.FragmentUploadGenerationStage.EndEnqueueBlocking(outer.DequeueAsyncResult());
-                }
-
                 try
                 {
+                    StageManager.RegisterCancelableJob(jobOuter, fileUploadJob);
+                    StageManager.FragmentUploadGenerationStage.BeginEnqueueBlocking(fileUploadJob, outer.Callback, null);
+
+                    yield return null;
+                    var item = outer.DequeueAsyncResult();
+
+                    // the job may finish (e.g. when cancelled) before the enqueue completes; wait for the other callback.
+                    if (!ReferenceEquals(item, jobOuter))
+                    {
+                        StageManager.FragmentUploadGenerationStage.EndEnqueueBlocking(item);
+                        yield return null;
+                        outer.DequeueAsyncResult();
+                    }
+                    else
+                    {
+                        yield return null;
+                        StageManager.FragmentUploadGenerationStage.EndEnqueueBlocking(outer.DequeueAsyncResult());
+                    }
+
                     try
                     {
                         // re-throw whatever exceptions the upload job received.
@@ -1287,33 +1287,33 @@ namespace Velvarel.Control.Client
             var jobOuter = new AsyncResult(outer.Callback);
             var download = new FileFetchAndDownloadJob(
                 this.cloudClient, folder.Id, folder.EncryptionKey, remoteRelativePath, this.DownloadFileCache, StageManager, this, () => this.IsCancelled, jobOuter);
-            StageManager.RegisterCancelableJob(jobOuter, download);
-            StageManager.FileInitDownloadStage.BeginEnqueueBlocking(download, outer.Callback, null);
-
             string tokenKey = folder.Id + remoteRelativePath;
             lock (this.downloadJobs)
             {
                 this.downloadJobs.Add(tokenKey, download);
             }
 
-            yield return null;
-            var item = outer.DequeueAsyncResult();
-
-            // the job may finish (e.g. when cancelled) before the enqueue completes; wait for the other callback.
-            if (!ReferenceEquals(item, jobOuter))
-            {
-                StageManager.FileInitDownloadStage.EndEnqueueBlocking(item);
-                yield return null;
-                outer.DequeueAsyncResult();
-            }
-            else
-            {
-                yield return null;
-                StageManager.FileInitDownloadStage.EndEnqueueBlocking(outer.DequeueAsyncResult());
-            }
-
             try
             {
+                StageManager.RegisterCancelableJob(jobOuter, download);
+                StageManager.FileInitDownloadStage.BeginEnqueueBlocking(download, outer.Callback, null);
+
+                yield return null;
+                var item = outer.DequeueAsyncResult();
+
+                // the job may finish (e.g. when cancelled) before the enqueue completes; wait for the other callback.
+                if (!ReferenceEquals(item, jobOuter))
+                {
+                    StageManager.FileInitDownloadStage.EndEnqueueBlocking(item);
+                    yield return null;
+                    outer.DequeueAsyncResult();
+                }
+                else
+                {
+                    yield return null;
+                    StageManager.FileInitDownloadStage.EndEnqueueBlocking(outer.DequeueAsyncResult());
+                }
+
                 // re-throw whatever exceptions the download job received.
                 jobOuter.EndInvoke();
             }
