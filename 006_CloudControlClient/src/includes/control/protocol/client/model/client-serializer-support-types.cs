@@ -542,6 +542,7 @@ namespace Velvarel.Control.Client.Model.Serializer
         {
             var type = x as NodeConnectivityTestResult;
 
+            reader.ReadStructBegin();
             while (true)
             {
                 var field = reader.ReadFieldBegin();
@@ -576,7 +577,9 @@ namespace Velvarel.Control.Client.Model.Serializer
                         reader.Skip(field.Type);
                         break;
                 }
+                reader.ReadFieldEnd();
             }
+            reader.ReadStructEnd();
         }
 
         public void Serialize(ModelWriter writer, object x)
