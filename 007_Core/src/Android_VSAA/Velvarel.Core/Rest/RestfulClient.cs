@@ -750,6 +750,7 @@ namespace Velvarel.Core.Rest
         }
 
         var keepAliveFailureRetryCount = 0;
+        var contentReturned = false;
 
         try
         {
@@ -804,6 +805,7 @@ namespace Velvarel.Core.Rest
                   var responseStream = new TimeoutStream(response.GetResponseStream(), waitOrTimeoutCallback, request);
                   responseStream.ReadTimeout = ReadWriteTimeout;
                   result.Content = new ContentStream(responseStream, removeRequestDelegate, requestId);
+                  contentReturned = true;
                 }
                 else if (responseBodyType != null)
                 {
@@ -816,6 +818,10 @@ namespace Velvarel.Core.Rest
             catch (WebException ex)
             {
               var restEx = ConvertToRestfulException(ex);
+              if (ex.Response != null)
+              {
+                ex.Response.Close();
+              }
               if (restEx.Status == RestfulStatus.Canceled)
               {
                 // Explicitly cancelled
@@ -879,7 +885,7 @@ namespace Velvarel.Core.Rest
             }
             finally
             {
-              if (response != null && !contentResponse)
+              if (response != null && !contentReturned)
               {
                 response.Close();
               }
@@ -890,7 +896,7 @@ namespace Velvarel.Core.Rest
         }
         finally
         {
-          if (!contentResponse)
+          if (!contentReturned)
           {
             RemoveOutstandingRequest(requestId);
           }
