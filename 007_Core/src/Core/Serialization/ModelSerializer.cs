@@ -120,6 +120,13 @@ namespace Velvarel.Core.Serialization
             }
 
             ModelType modelType = GetModelType(type);
+            IModelSerializer serializer = modelType == ModelType.Map || modelType == ModelType.List ? FindSerializer(type) : null;
+            if (serializer != null)
+            {
+                serializer.Serialize(writer, value);
+                return;
+            }
+
             switch (modelType)
             {
                 case ModelType.Boolean: writer.WriteBoolean((bool)value); break;
@@ -238,6 +245,15 @@ namespace Velvarel.Core.Serialization
                 case ModelType.IPEndPoint: return reader.ReadIPEndPoint();
             }
 
+            if (type.IsArray && modelType == ModelType.List && FindSerializer(type) == null)
+            {
+                var items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type.GetElementType()));
+                ReadList(reader, type, items);
+                Array array = Array.CreateInstance(type.GetElementType(), items.Count);
+                items.CopyTo(array, 0);
+                return array;
+            }
+
             object instance = CreateInstance(type, modelType);
             if (instance == null)
             {
@@ -269,8 +285,10 @@ namespace Velvarel.Core.Serialization
                 serializer.Deserialize(reader, instance);
             else if (instance is IModelSerializable)
                 ((IModelSerializable)instance).Read(reader);
-            else if (modelType == ModelType.List)
+            else if (modelType == ModelType.List && instance is IList)
                 ReadList(reader, type, (IList)instance);
+            else if (modelType == ModelType.List)
+                ReadCollection(reader, type, instance);
             else if (modelType == ModelType.Map)
                 ReadMap(reader, type, (IDictionary)instance);
             else
@@ -287,6 +305,16 @@ namespace Velvarel.Core.Serialization
                 list.Add(ReadValue(reader, elementType, header.Type));
 
             reader.ReadListEnd();
+        }
+
+        private void ReadCollection(ModelReader reader, Type type, object collection)
+        {
+            Type elementType = GetInterface(type, typeof(IEnumerable<>)).GetGenericArguments()[0];
+            var items = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType));
+            ReadList(reader, type, items);
+            MethodInfo add = GetInterface(type, typeof(ICollection<>)).GetMethod("Add");
+            foreach (object item in items)
+                add.Invoke(collection, new[] { item });
         }
 
         private void ReadMap(ModelReader reader, Type type, IDictionary map)
