@@ -30,19 +30,22 @@ namespace Velvarel.Core.Statistics
 
         public double Percentile(double percentile)
         {
-            samples.Sort();
-
-            var rank = percentile * (samples.Count - 1);
-            var idx = (int)rank;
-            var weight = rank - idx;
-
-            if (idx + 1 < samples.Count)
+            lock (Guard)
             {
-                return samples[idx] * (1.0 - weight) + samples[idx + 1] * (weight);
-            }
-            else
-            {
-                return samples[idx];
+                samples.Sort();
+
+                var rank = percentile * (samples.Count - 1);
+                var idx = (int)rank;
+                var weight = rank - idx;
+
+                if (idx + 1 < samples.Count)
+                {
+                    return samples[idx] * (1.0 - weight) + samples[idx + 1] * (weight);
+                }
+                else
+                {
+                    return samples[idx];
+                }
             }
         }
     }
