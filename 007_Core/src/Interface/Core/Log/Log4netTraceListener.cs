@@ -26,7 +26,7 @@ namespace Velvarel.Core.Log
         /// <param name="args">Arguments for the message.</param>
         public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string format, params object[] args)
         {
-            TraceEvent(eventCache, source, eventType, id, string.Format(format, args));
+            TraceEvent(eventCache, source, eventType, id, args == null ? format : string.Format(format, args));
         }
 
         /// <summary>
@@ -41,15 +41,12 @@ namespace Velvarel.Core.Log
         {
             ILog logger = null;
 
-            if (!loggers.TryGetValue(source, out logger))
+            lock (loggers)
             {
-                lock (loggers)
+                if (!loggers.TryGetValue(source, out logger))
                 {
-                    if (!loggers.TryGetValue(source, out logger))
-                    {
-                        logger = LogManager.GetLogger(source);
-                        loggers.Add(source, logger);
-                    }
+                    logger = LogManager.GetLogger(source);
+                    loggers.Add(source, logger);
                 }
             }
 
