@@ -188,7 +188,7 @@ namespace Velvarel.Core.IO
             int bytesRead = stream.Read(buffer, offset, count);
             if (bytesRead > 0)
                 TransformBuffer(buffer, offset, bytesRead);
-            else if (bytesRead == 0)
+            else if (bytesRead == 0 && !isFinalized)
             {
                 transform.TransformFinalBlock(buffer, offset, 0);
                 isFinalized = true;
