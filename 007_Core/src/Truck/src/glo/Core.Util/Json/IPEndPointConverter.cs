@@ -54,7 +54,11 @@ namespace Velvarel.Core.Json
                 throw new JsonSerializationException(string.Format("Unexpected token parsing value {0}.", objectType));
             }
 
-            string[] splits = ((string)reader.Value).Split(':');
+            string value = (string)reader.Value;
+            int colonIndex = value.LastIndexOf(':');
+            string[] splits = colonIndex < 0
+                ? new[] { value }
+                : new[] { value.Substring(0, colonIndex), value.Substring(colonIndex + 1) };
 
             IPAddress ipAddress;
             int port;
