@@ -433,6 +433,10 @@ namespace Velvarel.Core.Http
 				}
 				currentLine.Append(Encoding.UTF8.GetString(buffer, bufferOffset, lineEnd));
 			}
+			if (currentLine.Length > BufferSize)
+			{
+				throw new HttpException(HttpStatusCode.BadRequest, "Request line or header too long");
+			}
 
 			// If end of line was reached, return the current line.
 			if (lineState == LineState.LF)
