@@ -472,7 +472,11 @@ namespace Velvarel.Core.Http
 			catch (SocketException innerE)
 			{
 				log.ErrorFormat("[{0}] Caught an exception while calling BeginAcceptSocket:{1}", LocalPort, Environment.NewLine + innerE);
-				throw;
+				if (socket != null)
+				{
+					socket.Close();
+				}
+				return;
 			}
 
 			// If the socket was accepted, insert into the request queue. If the queue is full,
