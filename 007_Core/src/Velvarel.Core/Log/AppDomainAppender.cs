@@ -81,5 +81,10 @@ namespace Velvarel.Core.Log
 		}
 
 		#endregion Methods
+
+		public override object InitializeLifetimeService()
+		{
+			return null;
+		}
 	}
 }
