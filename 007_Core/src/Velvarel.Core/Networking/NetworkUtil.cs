@@ -17,6 +17,10 @@ namespace Velvarel.Core.Networking
 
             if (address.AddressFamily == AddressFamily.InterNetworkV6)
             {
+                if (address.IsIPv4MappedToIPv6)
+                {
+                    return IsPublicAddress(address.MapToIPv4());
+                }
                 byte first = address.GetAddressBytes()[0];
                 return !address.IsIPv6LinkLocal && !address.IsIPv6SiteLocal && !address.IsIPv6Multicast && (first & 0xFE) != 0xFC;
             }
