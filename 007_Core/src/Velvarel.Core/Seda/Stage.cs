@@ -217,10 +217,19 @@ namespace Velvarel.Core.Seda
             if(!TryEnqueue(eventToQueue))
             {
                 WaitingEvent waiter = new WaitingEvent(null, null) {Event = eventToQueue};
-                lock(lockObject)
-                    waiters.Enqueue(waiter);
+                EnqueueWaiter(waiter);
                 if(!waiter.AsyncWaitHandle.WaitOne(millisecondsTimeout, false))
-                    throw new TimeoutException(String.Format("Timeout while waiting to enqueue an event on stage {0}", GetType()));
+                {
+                    bool removed;
+                    lock(lockObject)
+                    {
+                        removed = waiters != null && waiters.Contains(waiter);
+                        if(removed)
+                            waiters = new Queue<WaitingEvent>(waiters.Where(w => w != waiter));
+                    }
+                    if(removed)
+                        throw new TimeoutException(String.Format("Timeout while waiting to enqueue an event on stage {0}", GetType()));
+                }
             }
         }
 
@@ -240,9 +249,24 @@ namespace Velvarel.Core.Seda
             if(TryEnqueue(eventToQueue))
                 waiter.SetComplete(null, true);
             else
-                lock(lockObject)
-                    waiters.Enqueue(waiter);
+                EnqueueWaiter(waiter);
             return waiter;
+        }
+
+        private void EnqueueWaiter(WaitingEvent waiter)
+        {
+            List<WaitingEvent> wakeups = null;
+            lock(lockObject)
+            {
+                waiters.Enqueue(waiter);
+                if(0 == running + eventQueue.Count)
+                    wakeups = EnqueueWaitingEvents(Math.Min(waiters.Count, maxBatchSize));
+            }
+            if(wakeups != null)
+            {
+                WakeupWaiters(wakeups, null);
+                DequeueAndHandleEvents();
+            }
         }
 
         /// <summary>
@@ -341,7 +365,7 @@ namespace Velvarel.Core.Seda
             if(count > 0)
             {
                 OnEventCancelled(eventToCancel);
-                WakeupWaiters(wakeups, new OperationCanceledException("Stage event cancellation by event."));
+                WakeupWaiters(wakeups, null);
             }
             return count;
         }
@@ -366,7 +390,7 @@ namespace Velvarel.Core.Seda
             {
                 foreach(T e in cancelled)
                     OnEventCancelled(e);
-                WakeupWaiters(wakeups, new OperationCanceledException("Stage event cancellation by token."));
+                WakeupWaiters(wakeups, null);
             }
             return count;
         }
