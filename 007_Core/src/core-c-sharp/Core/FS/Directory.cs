@@ -154,7 +154,8 @@ namespace Velvarel.Core.FS
                 var result = System.IO.Directory.GetParent(path);
                 return ((result != null) ? new DirectoryInfo(result) : null);
             }
-            return new DirectoryInfo(Alphaleonis.Win32.Filesystem.Directory.GetParent(PathUtil.GetLongPathIfNeeded(path)));
+            var parent = Alphaleonis.Win32.Filesystem.Directory.GetParent(PathUtil.GetLongPathIfNeeded(path));
+            return ((parent != null) ? new DirectoryInfo(parent) : null);
         }
 
         public static string GetDirectoryRoot(string path)
