@@ -499,7 +499,7 @@ namespace Velvarel.Core.FS
 				return ((global::System.IO.DirectoryInfo) instance).ToString();
 			}
 
-			return originalPath;
+			return originalPath ?? FullName;
 		}
 
 		private void ThrowIfNotExist()
