@@ -40,9 +40,14 @@ namespace Velvarel.Core.Web
             {
                 context = Listener.EndGetContext(result);
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // the listener was stopped or closed
+                // the listener was stopped or closed, or this accept alone failed
+                if (Listener.IsListening)
+                {
+                    log.Warn("Failed to accept a request", e);
+                    Listener.BeginGetContext(OnContext, null);
+                }
                 return;
             }
 
