@@ -48,7 +48,10 @@ namespace Velvarel.Core.Synchronization
             foreach (ItemVersion itemVersion in Changes)
             {
                 itemVersion.ChangeVersion = BatchSummary.TranslateTo(itemVersion.ChangeVersion, targetBatch);
-                itemVersion.ItemSummary = itemVersion.ItemSummary.TranslateTo(target);
+                if (itemVersion.ItemSummary != null)
+                {
+                    itemVersion.ItemSummary = itemVersion.ItemSummary.TranslateTo(target);
+                }
             }
 
             BatchSummary = targetBatch;
