@@ -103,7 +103,7 @@ namespace Velvarel.Core.Synchronization
             // copy over the keys and values
             foreach (var kvp in rangeMap.GetBetween(startingId.IncrementByOne(), endingId))
             {
-                projectedRanges.Add(kvp.Key, kvp.Value);
+                projectedRanges.Add(kvp.Key, kvp.Value.Clone());
             }
 
             // in the case where we're counting from the true beginning (1) or we're up to the end (because of closed end range), there's no extra end range to use
