@@ -125,7 +125,7 @@ namespace Velvarel.Core.Synchronization
         {
             if (obj == null)
             {
-                throw new ArgumentNullException();
+                return false;
             }
 
             VersionVector other = obj as VersionVector;
