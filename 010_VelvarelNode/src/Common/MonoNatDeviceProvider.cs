@@ -175,7 +175,7 @@ namespace Velvarel.Storage.Node.Contribution
 
             lock (deviceLock)
             {
-                natDevices.Add(args.Device, externalIP);
+                natDevices[args.Device] = externalIP;
             }
 
             OnDeviceFound(args);
