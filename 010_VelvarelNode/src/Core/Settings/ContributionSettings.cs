@@ -104,7 +104,7 @@ namespace Velvarel.Node
                 DriveInfo bestDrive = null;
                 foreach (DriveInfo drive in allDrives)
                 {
-                    if (drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Removable)
+                    if ((drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Removable) && drive.IsReady)
                     {
                         var freeSpace = drive.TotalFreeSpace;
                         if (freeSpace > bestDriveSpace)
