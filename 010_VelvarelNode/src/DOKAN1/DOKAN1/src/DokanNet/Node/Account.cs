@@ -34,6 +34,8 @@ namespace Velvarel.Node.Api
                 throw new Exception("Unable to retrieve user.");
             }
 
+            UserId = user.Id;
+
             Initialize(user);
         }
 
