@@ -167,8 +167,9 @@ namespace Velvarel.Storage.Node.Contribution
                 }
                 catch (RestfulException ex)
                 {
-                    if (ex.StatusCode == System.Net.HttpStatusCode.InternalServerError ||
-                        ex.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable ||
+                    if ((ex.Status == RestfulStatus.HttpStatus &&
+                        ex.StatusCode != System.Net.HttpStatusCode.InternalServerError &&
+                        ex.StatusCode != System.Net.HttpStatusCode.ServiceUnavailable) ||
                         retriesForThisBatch > RetryLimit)
                     {
                         throw;
