@@ -39,7 +39,7 @@ namespace Velvarel.Node
             try
             {
                 // converts serialized byte streams that are received on a channel into objects 
-                BinaryServerFormatterSinkProvider formatterProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full };
+                BinaryServerFormatterSinkProvider formatterProvider = new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Low };
                 IpcChannel channel = new IpcChannel(properties, null, formatterProvider);
                 ChannelServices.RegisterChannel(channel, registerWellKnownChannel);
                 ipcChannel = channel;
