@@ -810,7 +810,7 @@ namespace Velvarel.Node.Sync
             // know early on that version 1.1 is actually a test build and destructively delete it.  1.1 doesn't migrate forward maintaining its schema version
             // order to get here so nothing can be carried forward from 1.1.
             // Skip detection of legacy test build with version 1.1 if we just reset
-            if (((version > new Version(0, 0)) && (version < new Version(1, 1))) || this.IsResetNeeded())
+            if (((version > new Version(0, 0)) && (version < new Version(1, 11))) || this.IsResetNeeded())
             {
                 this.masterConnection.Close();
                 WipeLocalState();
