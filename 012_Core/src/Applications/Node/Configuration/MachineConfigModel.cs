@@ -923,6 +923,10 @@ namespace Velvarel.Node.Configuration
                     FS.File.Delete(configFileMap.ExeConfigFilename);
                     Configuration = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
                 }
+                else
+                {
+                    throw;
+                }
             }
             
             NodeSettings = Configuration.GetSection("node") as NodeSettings;
