@@ -356,7 +356,7 @@ namespace Velvarel.Node.Configuration
 				{
 					this.cloudFolderName = value;
 
-					if (this.folderList != null)
+					if (this.folderList != null && this.SelectedFolder != null)
 					{
 						if (this.SelectedFolder.Name != value)
 						{
