@@ -16,7 +16,7 @@ namespace Velvarel.Node.Configuration
         public const string IsErrorPropertyName = "IsError";
         public const string ErrorMessagePropertyName = "ErrorMessage";
 
-        private const string MatchEmailPattern = @"^(([\w-]+\.)+[\w-]+|([a-zA-Z]{1}|[\w-]{2,}))@(([\w-]+\.)+[\w]{2,4})$";
+        private const string MatchEmailPattern = @"^(([\w-]+\.)+[\w-]+|([a-zA-Z]{1}|[\w-]{2,}))@(([\w-]+\.)+[\w]{2,})$";
         private const string ForumsUrlLink = "https://control.backupnet.example/forums";
 
         #endregion
