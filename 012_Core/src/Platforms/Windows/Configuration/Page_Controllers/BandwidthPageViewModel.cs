@@ -619,7 +619,7 @@ namespace Velvarel.Node.Configuration
                 {
                     bool previouslyUninitialized = false;
 
-                    if (value > 0) 
+                    if (pledgeTickMax == 0 && value > 0) 
                     {
                         previouslyUninitialized = true;
                     }
