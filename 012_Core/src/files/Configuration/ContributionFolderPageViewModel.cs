@@ -822,14 +822,19 @@ namespace Velvarel.Node.Configuration
 
             try
             {
+                this.nodeTestResult = null;
                 this.IsTestInProgress = true;
                 this.IsPortForwardHelpVisible = false;
 
                 this.nodeTestResult = this.Model.TestPortForwarding(this.Model.CurrentIPEndPoint);
             }
+            catch (Exception ex) when (!ExceptionUtil.IsFatal(ex))
+            {
+                Log.ErrorFormat("Failed to test port forwarding. {0}", ex);
+            }
             finally
             {
-                if (this.nodeTestResult.TestResult == Velvarel.Control.Client.Model.NodeTestResult.Working)
+                if (this.nodeTestResult != null && this.nodeTestResult.TestResult == Velvarel.Control.Client.Model.NodeTestResult.Working)
                 {
                     this.MessageUpdate(Resources.TestPortForwardingMessageSuccess, GreenColor);
 
@@ -859,9 +864,9 @@ namespace Velvarel.Node.Configuration
                 this.serviceHost.Stop(null);
             }
 
-            this.serviceHost = new RestfulServiceHost(this.Model.CurrentIPEndPoint.Port, false);
             try
             {
+                this.serviceHost = new RestfulServiceHost(this.Model.CurrentIPEndPoint.Port, false);
                 this.serviceHost.Register("Stats", statisticsService);
                 this.serviceHost.Start();
             }
