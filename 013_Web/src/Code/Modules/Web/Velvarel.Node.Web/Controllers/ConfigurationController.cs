@@ -373,7 +373,11 @@ namespace Velvarel.Node.Web.Controllers
                 log.Debug("OOBE applying settings");
                 try
                 {
-                    this.ApplySettings();
+                    if (!this.ApplySettings())
+                    {
+                        throw new Exception(_.UnableToApplySettings);
+                    }
+
                     this.Node.ContributionService.Restart();
                     this.Node.SyncService.Restart();
                     this.CompleteStep(5);
