@@ -24,6 +24,9 @@ namespace Velvarel.Node.Web
     public class Module : IHttpModule
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(Module));
+        private static readonly object routesLock = new object();
+        private static bool routesRegistered;
+        private static int instanceCount;
 
         public class Routes : RouteSet
         {
@@ -95,6 +98,7 @@ namespace Velvarel.Node.Web
         public void Init(HttpApplication application)
         {
             SetupLogging();
+            Interlocked.Increment(ref instanceCount);
             try
             {
                 ChannelServices.RegisterChannel(new IpcClientChannel(), false);
@@ -104,13 +108,24 @@ namespace Velvarel.Node.Web
                 log.Info("Already registered channel");
             }
 
-            RegisterRoutes(RouteTable.Routes);
+            lock (routesLock)
+            {
+                if (!routesRegistered)
+                {
+                    RegisterRoutes(RouteTable.Routes);
+                    routesRegistered = true;
+                }
+            }
 
             application.AcquireRequestState += SetThreadCultureInfo;
         }
 
         public void Dispose()
         {
+            if (Interlocked.Decrement(ref instanceCount) > 0)
+            {
+                return;
+            }
             foreach (IChannel channel in ChannelServices.RegisteredChannels)
             {
                 ChannelServices.UnregisterChannel(channel);
