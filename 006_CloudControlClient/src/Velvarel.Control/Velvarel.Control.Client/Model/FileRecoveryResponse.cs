@@ -9,6 +9,10 @@ namespace Velvarel.Control.Client.Model
 
 	public class FileRecoveryBlockInfo
 	{
+		public FileRecoveryBlockInfo()
+		{
+		}
+
 		public FileRecoveryBlockInfo(ulong blockId, uint blockNumber, byte[] blockHash)
 		{
 			BlockNumber = blockNumber;
