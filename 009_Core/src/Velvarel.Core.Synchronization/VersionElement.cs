@@ -98,7 +98,7 @@ namespace Velvarel.Core.Synchronization
         {
             if (obj == null)
             {
-                throw new ArgumentNullException();
+                return false;
             }
 
             return (obj is VersionElement) && Equals((VersionElement)obj);
