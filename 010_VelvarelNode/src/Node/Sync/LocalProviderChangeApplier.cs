@@ -1134,7 +1134,11 @@ namespace Velvarel.Node.Sync
                             folder.SyncSummary.SetLocalTick(newTick);
                         }
 
-                        folder.SyncSummary.Union(itemSummary);
+                        if (itemSummary != null)
+                        {
+                            folder.SyncSummary.Union(itemSummary);
+                        }
+
                         LocalProvider.UpdateFolder(targetConnection, folder);
                         events.OnItemApplied(new ItemAppliedEventArgs(source));
 
