@@ -312,7 +312,10 @@ namespace CloudControl
             catch (WebException e)
             {
                 if (e.Response != null)
+                {
+                    e.Response.Close();
                     result.TestResult = NodeTestResult.Open; // something answered over HTTP there
+                }
             }
 
             return result;
