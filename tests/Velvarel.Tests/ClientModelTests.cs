@@ -92,5 +92,23 @@ namespace Velvarel.Tests
             Assert.Equal(folder.EncryptionKey, read.EncryptionKey);
             Assert.Equal(folder.MaximumFileVersions, read.MaximumFileVersions);
         }
+
+        [Fact]
+        public void FileRecoveryResponseKeepsItsBlocks()
+        {
+            var response = new FileRecoveryResponse
+            {
+                FolderId = 7,
+                RelativePath = "a.txt",
+                BlockRecoveryInfo = new[] { new FileRecoveryBlockInfo(5, 1, new byte[] { 1, 2 }) },
+            };
+
+            var read = RoundTrip(response);
+
+            var block = Assert.Single(read.BlockRecoveryInfo);
+            Assert.Equal(5ul, block.BlockId);
+            Assert.Equal(1u, block.BlockNumber);
+            Assert.Equal(new byte[] { 1, 2 }, block.BlockHash);
+        }
     }
 }

@@ -2,14 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Velvarel.Control.Client;
 using Velvarel.Control.Client.Model;
+using Velvarel.Control.Client.Pipeline;
 using Velvarel.Core;
 using Velvarel.Core.Rest;
 using Velvarel.Node;
@@ -214,6 +217,25 @@ namespace Velvarel.Tests
         }
 
         [Fact]
+        public void ConfirmIsRetriedWhileCloudControlIsUnavailable()
+        {
+            var kept = PutInArrivals("kept", 1);
+            var json = (JsonSerializer)typeof(RestfulClient).GetField("jsonSerializer", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(new CloudControlClient(new Uri("http://127.0.0.1/"), string.Empty, string.Empty));
+            int confirms = 0;
+            // cloud control answers the first confirm 503 Service Unavailable
+            using (var cloud = new Velvarel.Tests.FakeCloud(json, 503, (context, path, call) => Interlocked.Increment(ref confirms) == 1 ? null
+                : new[] { new FragmentConfirmResult { BlockId = kept.BlockId, FragmentNumber = kept.FragmentNumber, Instruction = FragmentConfirmResult.ConfirmInstruction.Store } }))
+            {
+                var confirmer = new FragmentConfirmer(new CloudControlClient(new Uri(cloud.Url), new Cookie(".VELVAREL", "node", "/", "127.0.0.1")));
+                new FragmentImporter(store, confirmer, string.Empty, TimeSpan.Zero, 0).ImportNewArrivals();
+
+                Assert.True(File.Exists(StoredPath(kept)));
+                Assert.Equal(1, confirmer.CurrentStatistics.RetryCount);
+            }
+        }
+
+        [Fact]
         public void RefresherReconfirmsStoredFragments()
         {
             var cloud = new FakeCloud();
@@ -235,6 +257,19 @@ namespace Velvarel.Tests
                 Assert.Equal(1, stats.ObsoleteFilesFound);
                 Assert.NotNull(stats.CompletedScanDuration);
             }
+        }
+
+        [Fact]
+        public void RecoveryOfABlockAlreadyInTheCacheGoesOnToGeneration()
+        {
+            var cloud = new FakeCloud();
+            var client = new VelvarelClient(cloud.Client, new VelvarelClientSettings { CachePath = Path.Combine(root, ".cache") });
+            var job = new BlockRecoveryJob(cloud.Client, client.UploadFileCache, VelvarelClient.StageManager, () => false, client, new Velvarel.Core.Asynchronous.AsyncResult(null));
+            File.WriteAllBytes(Path.Combine(client.UploadFileCache.CreateChild("9").EnsureStorageRoot(), "00000.9"), new byte[64]);
+
+            job.RecoveryInitSucceeded(new BlockRecoveryResponse { BlockId = 9, Size = 64, Format = 2, Fragments = new Dictionary<byte, Fragment>() });
+
+            Assert.Equal(BlockRecoveryJob.State.Generating, job.CurrentState);
         }
 
         [Fact]

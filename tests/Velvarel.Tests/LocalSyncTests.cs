@@ -131,6 +131,29 @@ namespace Velvarel.Tests
         }
 
         [Fact]
+        public void LegacyTestBuildStateIsWiped()
+        {
+            File.WriteAllText(Path.Combine(root, "a.txt"), "one");
+            var metadata = Path.Combine(root, ".velvarel");
+            Directory.CreateDirectory(metadata);
+            using (var conn = new SQLiteConnection(SQLiteUtil.GetConnectionString(Path.Combine(metadata, "metadata"))))
+            {
+                conn.Open();
+                SQLiteUtil.ExecuteNonQuery(conn, @"
+                    CREATE TABLE SchemaVersion (MajorVersion INTEGER NOT NULL, MinorVersion INTEGER NOT NULL);
+                    INSERT INTO SchemaVersion VALUES (1, 1);", null);
+            }
+
+            var open = Task.Run(() => Open());
+            Assert.True(open.Wait(TimeSpan.FromSeconds(30)), "opening a 1.1 test build's state never ends");
+            using (var provider = open.Result)
+            {
+                Detect(provider);
+                Assert.Equal(3, Item(provider, "a.txt").Size);
+            }
+        }
+
+        [Fact]
         public void ConflictRenamesTheLocalFileUnderRenameTargetFiles()
         {
             var conflicts = ApplyConflictingChange(ConflictResolutionPolicy.RenameTargetFiles, "remote");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using Velvarel.Core;
 using Velvarel.Core.Seda;
 using Xunit;
@@ -69,6 +70,60 @@ namespace Velvarel.Tests
             {
                 Util.StageExceptionHandler = previous;
             }
+        }
+
+        // Holds every batch until the gate opens.
+        private sealed class GatedHandler : StageEventHandler<NumberEvent>
+        {
+            public readonly ManualResetEvent Gate = new ManualResetEvent(false);
+            public readonly List<int> Handled = new List<int>();
+
+            protected override void HandleEvents(IEnumerable<NumberEvent> events)
+            {
+                Gate.WaitOne();
+                lock (Handled)
+                {
+                    foreach (var e in events)
+                    {
+                        Handled.Add(e.Number);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void BlockedEnqueueTimesOutWithoutBeingHandled()
+        {
+            var handler = new GatedHandler();
+            using (var stage = new FiniteStage<NumberEvent>(handler, 1))
+            {
+                stage.Enqueue(new NumberEvent { Number = 1 });
+                stage.Enqueue(new NumberEvent { Number = 2 });
+                Assert.Throws<TimeoutException>(() => stage.EnqueueBlocking(new NumberEvent { Number = 3 }, 50));
+                handler.Gate.Set();
+                stage.Flush();
+            }
+
+            Assert.Equal(new[] { 1, 2 }, handler.Handled);
+        }
+
+        [Fact]
+        public void BlockedEnqueueAdmittedByACancelSucceeds()
+        {
+            var handler = new GatedHandler();
+            using (var stage = new FiniteStage<NumberEvent>(handler, 1))
+            {
+                stage.Enqueue(new NumberEvent { Number = 1 });
+                var queued = new NumberEvent { Number = 2 };
+                stage.Enqueue(queued);
+                var pending = stage.BeginEnqueueBlocking(new NumberEvent { Number = 3 }, null, null);
+                Assert.Equal(1, stage.Cancel(queued));
+                stage.EndEnqueueBlocking(pending);
+                handler.Gate.Set();
+                stage.Flush();
+            }
+
+            Assert.Equal(new[] { 1, 3 }, handler.Handled);
         }
 
         [Fact]

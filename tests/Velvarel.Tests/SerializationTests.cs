@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using Velvarel.Core;
+using Velvarel.Core.Json;
 using Velvarel.Core.Serialization;
 using Xunit;
 
@@ -168,6 +169,14 @@ namespace Velvarel.Tests
         {
             var sample = NewSample();
             AssertEqual(sample, RoundTrip(sample, true));
+        }
+
+        [Fact]
+        public void JsonReadsBackAnIPv6EndPoint()
+        {
+            var endPoint = new IPEndPoint(IPAddress.IPv6Loopback, 59234);
+
+            Assert.Equal(endPoint, JsonUtil.Deserialize<IPEndPoint>(JsonUtil.Serialize(endPoint)));
         }
 
         [Fact]
