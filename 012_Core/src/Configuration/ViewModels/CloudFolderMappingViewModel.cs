@@ -116,11 +116,11 @@ namespace Velvarel.Node.Configuration
 			this.CredentialsCollector.UserNameChanged += this.UserNameChanged;
 			this.CredentialsCollector.PasswordChanged += this.PasswordChanged;
 
-			CredentialsSettings credErySettings = this.SyncFolderMapping.Credentials;
-			if (credErySettings != null && credErySettings.IsValid)
+			CredentialsSettings credentialsSettings = this.SyncFolderMapping.Credentials;
+			if (credentialsSettings != null && credentialsSettings.IsValid)
 			{
-				this.CredentialsCollector.UserName = credErySettings.UserName;
-				this.CredentialsCollector.Password = credErySettings.Password;
+				this.CredentialsCollector.UserName = credentialsSettings.UserName;
+				this.CredentialsCollector.Password = credentialsSettings.Password;
 			}
 			else
 			{
@@ -772,7 +772,7 @@ namespace Velvarel.Node.Configuration
 		private void EvaluateContext()
 		{
 			bool pathIsValid = false;
-			bool decendantTargetIsLegalv = true;
+			bool cloudFolderNameIsValid = true;
 
 			pathIsValid = ViewModelUtils.IsPathValid(this.Path);
 
@@ -790,12 +790,12 @@ namespace Velvarel.Node.Configuration
 				if (!FilePath.ValidateRootFolderName(this.CloudFolderName))
 				{
 					this.PathMappingWarningText = Velvarel.Node.Configuration.Properties.Resources.PathMappingInvalidCloudFolder;
-					decendantTargetIsLegalv = false;
+					cloudFolderNameIsValid = false;
 				}
 			}
 
-			this.ShowPathMappingWarning = !pathIsValid || !decendantTargetIsLegalv || (this.connectionSuccessful.HasValue && !this.connectionSuccessful.Value); 
-			this.IsDoneEnabled = !pathIsValid ? false : decendantTargetIsLegalv;
+			this.ShowPathMappingWarning = !pathIsValid || !cloudFolderNameIsValid || (this.connectionSuccessful.HasValue && !this.connectionSuccessful.Value); 
+			this.IsDoneEnabled = !pathIsValid ? false : cloudFolderNameIsValid;
 		}
 
 		private void Browse()

@@ -66,8 +66,8 @@ namespace Velvarel.Control.Client
         static string GetTransferReport(PendingFile file, DateTime? transferStopTime = null)
         {
             var transferElapsed = (transferStopTime.GetValueOrDefault(file.TransferStopTime) - file.TransferStartTime);
-            var trasferReport = transferElapsed.TotalSeconds > 0 ? Util.GetThroughputString(file.BytesTransferred * 8 / transferElapsed.TotalSeconds) : "MAX bps";
-            return string.Format("{0} ({1} network)", GetTransferReport(DateTime.UtcNow - file.StartTime, file.FragmentsStopped, file.BytesTransferred), trasferReport);
+            var networkRate = transferElapsed.TotalSeconds > 0 ? Util.GetThroughputString(file.BytesTransferred * 8 / transferElapsed.TotalSeconds) : "MAX bps";
+            return string.Format("{0} ({1} network)", GetTransferReport(DateTime.UtcNow - file.StartTime, file.FragmentsStopped, file.BytesTransferred), networkRate);
         }
 
         void OnFileStarting(object sender, FileItemEventArgs args)

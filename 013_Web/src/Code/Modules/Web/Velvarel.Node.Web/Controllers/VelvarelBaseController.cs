@@ -181,9 +181,9 @@ namespace Velvarel.Node.Web.Controllers
         public void SetOobe()
         {
             var path = new Velvarel.Core.FS.FileInfo(Account.GetConfigPath()).DirectoryName;
-            var guiversionfilename = "oobe.txt";
-            var guiversionpath = Velvarel.Core.FS.Path.Combine(path, guiversionfilename);
-            var sw = new StreamWriter(guiversionpath);
+            var oobeFileName = "oobe.txt";
+            var oobeFilePath = Velvarel.Core.FS.Path.Combine(path, oobeFileName);
+            var sw = new StreamWriter(oobeFilePath);
             sw.Close();
         }
 
@@ -193,20 +193,20 @@ namespace Velvarel.Node.Web.Controllers
         public void RemoveOobe()
         {
             var path = new Velvarel.Core.FS.FileInfo(Account.GetConfigPath()).DirectoryName;
-            var guiversionfilename = "oobe.txt";
-            var guiversionpath = Velvarel.Core.FS.Path.Combine(path, guiversionfilename);
+            var oobeFileName = "oobe.txt";
+            var oobeFilePath = Velvarel.Core.FS.Path.Combine(path, oobeFileName);
             if (this.IsOobe())
             {
-                System.IO.File.Delete(guiversionpath);
+                System.IO.File.Delete(oobeFilePath);
             }
         }
 
         public bool IsOobe()
         {
             var path = new Velvarel.Core.FS.FileInfo(Account.GetConfigPath()).DirectoryName;
-            var guiversionfilename = "oobe.txt";
-            var guiversionpath = Velvarel.Core.FS.Path.Combine(path, guiversionfilename);
-            var file = new System.IO.FileInfo(guiversionpath);
+            var oobeFileName = "oobe.txt";
+            var oobeFilePath = Velvarel.Core.FS.Path.Combine(path, oobeFileName);
+            var file = new System.IO.FileInfo(oobeFilePath);
 
             return file.Exists;
         }
