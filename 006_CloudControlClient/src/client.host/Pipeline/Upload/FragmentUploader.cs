@@ -13,8 +13,6 @@ using Velvarel.Core.Log;
 using Velvarel.Core.Rest;
 using Velvarel.Core.Seda;
 
-using Enumerations = System.Collections.Generic.IEnumerator<System.IAsyncResult>;
-using fragId = Velvarel.Control.Client.Model.FragmentId;
 using FileAccess = Velvarel.Core.FS.FileAccess;
 
 namespace Velvarel.Control.Client.Pipeline.Upload
@@ -26,7 +24,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
 
       private IRateLimitedStage RateLimitedStage { get { return ( IRateLimitedStage )Stage; } }
 
-      protected override Enumerations HandleEventsAsync( Async outer, IEnumerable<FragmentUploadJob> events )
+      protected override IEnumerator<IAsyncResult> HandleEventsAsync( Async outer, IEnumerable<FragmentUploadJob> events )
       {
          foreach ( var localFragJob in events )
          {
@@ -46,7 +44,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                continue;
             }
 
-            var fragId = new fragId
+            var fragId = new FragmentId
                             {
                                BlockId = localFragJob.Parent.BlockId.Value,
                                FragmentNumber = localFragJob.FragmentNumber,
@@ -81,7 +79,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
          }
       }
 
-      private Enumerations SendFragmentAsync( Async<bool> outer, FragmentUploadJob fragJob, fragId fragId )
+      private IEnumerator<IAsyncResult> SendFragmentAsync( Async<bool> outer, FragmentUploadJob fragJob, FragmentId fragId )
       {
          var localFragJob = fragJob;
 
@@ -173,7 +171,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
       internal static INodeClient AlternateNodeClient { private get; set; }
       internal static bool PoisonHandling { private get; set; }
       private static long uploadCount;
-      private Enumerations UploadFragmentAsync( Async<bool> outer, fragId fragId, Stream fragmentLocalStream, FragmentUploadTarget target, FragmentUploadJob fragmentJob, string requestId )
+      private IEnumerator<IAsyncResult> UploadFragmentAsync( Async<bool> outer, FragmentId fragId, Stream fragmentLocalStream, FragmentUploadTarget target, FragmentUploadJob fragmentJob, string requestId )
       {
          Log.DebugFormat( "uploading fragment ID {0} to host {1}, reason {2}...", fragId, target.EndPoint, fragmentJob.Parent.UploadReason );
          

@@ -1,7 +1,7 @@
 using System;
 
 using log4net;
-using soc = System.Collections.Generic;
+using System.Collections.Generic;
 
 using Velvarel.Control.Client.Model;
 using Velvarel.Core.Asynchronous;
@@ -14,7 +14,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
   {
     #region Constructors
     public FileRecoveryJob(ICloudControlClient cloudClient, ulong folderId, byte[] encryptionKey, long fileSize, string remoteRelativePath, Func<System.IO.Stream> sourceRetriever,
-      soc.SortedDictionary<uint, FileRecoveryBlockInfo> blockValidationInfo, AsyncResult completionToken, IFileCache cacheRoot, StageManager stageManager, IVelvarelClientEvents events)
+      SortedDictionary<uint, FileRecoveryBlockInfo> blockValidationInfo, AsyncResult completionToken, IFileCache cacheRoot, StageManager stageManager, IVelvarelClientEvents events)
         : base(cloudClient, folderId, encryptionKey, new FolderItem {RelativePath = remoteRelativePath, Size = fileSize}, sourceRetriever, completionToken, cacheRoot, stageManager, events, true)
     {
       BlockCache = CacheRoot.CreateChild(ShortName + "recovery.blocks");
@@ -28,7 +28,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
 
     #region Properties
     public byte[] PathHash { get; private set; }
-    public soc.SortedDictionary<uint, FileRecoveryBlockInfo> BlockValidationInfo { get; private set; }
+    public SortedDictionary<uint, FileRecoveryBlockInfo> BlockValidationInfo { get; private set; }
     public BlockUploadJob FinalBlock { get; private set; }
 
     public FileRecoveryStatistics CurrentStatistics
@@ -233,11 +233,11 @@ namespace Velvarel.Control.Client.Pipeline.Upload
 
     protected override void CancelBlocks()
     {
-      soc.List<BlockUploadJob> pendingUploads;
+      List<BlockUploadJob> pendingUploads;
       lock (Guard)
       {
         BlocksRemaining = 0;
-        pendingUploads = new soc.List<BlockUploadJob>(System.Linq.Enumerable.Select(PendingBlocks, e => e.Value));
+        pendingUploads = new List<BlockUploadJob>(System.Linq.Enumerable.Select(PendingBlocks, e => e.Value));
       }
 
       foreach (var u in pendingUploads)

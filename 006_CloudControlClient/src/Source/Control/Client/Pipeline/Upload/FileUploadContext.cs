@@ -3,7 +3,7 @@ using System.Diagnostics;
 
 using log4net;
 
-using soc = System.Collections.Generic;
+using System.Collections.Generic;
 
 using Velvarel.Control.Client.Model;
 using Velvarel.Core;
@@ -36,7 +36,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
       CurrentUploadState = FileUploadState.Waiting;
       Guard = new object();
 
-      PendingBlocks = new soc.Dictionary<uint, BlockUploadJob>();
+      PendingBlocks = new Dictionary<uint, BlockUploadJob>();
 
       FileRecord.TransferStatus = FolderItemTransferStatus.PendingTransfer;
       TransferredFragmentReportInterval = 8;
@@ -78,7 +78,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
     protected uint TransferredFragments { get; set; }
     protected uint TransferredFragmentReportInterval { get; set; }
 
-    protected soc.Dictionary<uint, BlockUploadJob> PendingBlocks { get; private set; }
+    protected Dictionary<uint, BlockUploadJob> PendingBlocks { get; private set; }
     protected AsyncResult CompletionToken { get; private set; }
     protected StageManager StageManager { get; private set; }
 
