@@ -170,7 +170,7 @@ namespace Velvarel.Tests
             Assert.Equal(true, ((JsonResult)Call(new ConfigurationController(), "TestPort", c => c.TestPort(port))).Data);
 
             // the port mapper of pelbevia, over IPC
-            var channel = new IpcServerChannel("h23-portmapper", "velvarel-contrib");
+            var channel = new IpcServerChannel("test-portmapper", "velvarel-contrib");
             ChannelServices.RegisterChannel(channel, false);
             var mapper = new FakePortMapper();
             RemotingServices.Marshal(mapper, "PortMapper");

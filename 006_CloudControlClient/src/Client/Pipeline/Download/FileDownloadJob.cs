@@ -63,7 +63,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
                 return;
             }
 
-            // x03-2564, we used to scan the downloaded file to check its hash, but the "final" hash is now recalculated during reassembly.
+            // We used to scan the downloaded file to check its hash, but the "final" hash is now recalculated during reassembly.
             if (File.Exists(StoredPath))
             {
                 Log.InfoFormat("File {0} was found fully re-assembled in the cache but was deleted to force block hashing", ShortName);
@@ -439,7 +439,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
             {
                 if (CurrentState != State.Reassembling)
                 {
-                    // x03-2130, not sure why this happens, but we're already cancelled or failed.
+                    // Not sure why this happens, but we're already cancelled or failed.
                     return null;
                 }
 
@@ -464,7 +464,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
             {
                 if (CurrentState != State.Reassembling)
                 {
-                    // x03-2130, not sure why this happens, but we're already cancelled or failed.
+                    // Not sure why this happens, but we're already cancelled or failed.
                     return null;
                 }
 

@@ -417,7 +417,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                 }
             }
 
-            // Cancel any jobs that were still queued up in the stages (bug fix 3499)
+            // Cancel any jobs that were still queued up in the stages
             foreach (var queuedJob in this.GetFragments(batch.FragmentNumbers).Values)
             {
                 queuedJob.Cancel();

@@ -27,7 +27,7 @@ namespace Velvarel.Storage.Node.Contribution
             CanShutdown = true;
             CanPauseAndContinue = true;
 
-            // BUG555681 - Don't handle power or session events, ever
+            // Don't handle power or session events, ever
             CanHandleSessionChangeEvent = false;
             CanHandlePowerEvent = false;
 
