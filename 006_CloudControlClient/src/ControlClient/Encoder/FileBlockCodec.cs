@@ -145,7 +145,6 @@ namespace Velvarel.Control.Client.Encoder
         public static IEnumerator<IAsyncResult> DecodeBlockAsync(Async<byte[]> outer, short format, int actualSize, byte[] key, IDictionary<int, Stream> inputStreams,
                                                                  Stream outputStream, IAsyncCopyMethod copyMethod = null)
         {
-            var copyMethod1 = copyMethod;
             var blockFormat = BlockFormat.GetBlockFormat(format);
             if (blockFormat == null)
             {
@@ -200,8 +199,8 @@ namespace Velvarel.Control.Client.Encoder
                                 {
                                     using (var decryptionStream = new AsyncCryptoStream(truncateStream, decryptor, CryptoStreamMode.Write))
                                     {
-                                        outer.AsyncResult = copyMethod1 == null ? Async<long>.BeginExecute(result => reedSolomonStream.CopyToAsync(result, decryptionStream), outer, null)
-                                                                                     : Async<long>.BeginExecute(result => copyMethod1.Run(result, reedSolomonStream, decryptionStream), outer, null);
+                                        outer.AsyncResult = copyMethod == null ? Async<long>.BeginExecute(result => reedSolomonStream.CopyToAsync(result, decryptionStream), outer, null)
+                                                                                     : Async<long>.BeginExecute(result => copyMethod.Run(result, reedSolomonStream, decryptionStream), outer, null);
 
                                         yield return outer.AsyncResult;
 
@@ -228,7 +227,6 @@ namespace Velvarel.Control.Client.Encoder
 
         public static IEnumerator<IAsyncResult> FragmentBlockAsync(Async<long> outer, short format, Stream blockStream, uint blockSize, IDictionary<int, Stream> fragmentStreams, IAsyncCopyMethod copyMethod = null, bool closeStreams = true)
         {
-            var copyMethod1 = copyMethod;
             if (blockStream == null)
             {
                 throw new ArgumentNullException("blockStream");
@@ -239,9 +237,9 @@ namespace Velvarel.Control.Client.Encoder
 
             using (var stream = ReedSolomonStream.Create((int)blockFormat.MaxBlockSize, blockFormat.StripSize, matrix, fragmentStreams, ReedSolomonStreamMode.Encode, closeStreams))
             {
-                outer.AsyncResult = copyMethod1 == null ? Async<long>.BeginExecute(result =>
+                outer.AsyncResult = copyMethod == null ? Async<long>.BeginExecute(result =>
                     blockStream.CopyToAsync(result, stream), outer, null) : Async<long>.BeginExecute(result =>
-                    copyMethod1.Run(result, blockStream, stream), outer, null);
+                    copyMethod.Run(result, blockStream, stream), outer, null);
 
                 yield return outer.AsyncResult;
 

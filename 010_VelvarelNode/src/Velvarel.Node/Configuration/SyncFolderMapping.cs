@@ -57,21 +57,21 @@ namespace Velvarel.Node
             set { this["remoteFolderGlobalId"] = value; }
         }
 
-        [ConfigurationProperty("direction", IsRequired = false, DefaultValue = (SyncFolderDirection)SyncFolderDirection.DownloadAndUpload)]
+        [ConfigurationProperty("direction", IsRequired = false, DefaultValue = SyncFolderDirection.DownloadAndUpload)]
         public SyncFolderDirection Direction
         {
             get { return (SyncFolderDirection)this["direction"]; }
             set { this["direction"] = value; }
         }
 
-        [ConfigurationProperty("order", IsRequired = false, DefaultValue = (int)0)]
+        [ConfigurationProperty("order", IsRequired = false, DefaultValue = 0)]
         public int Order
         {
             get { return (int)this["order"]; }
             set { this["order"] = value; }
         }
 
-        [ConfigurationProperty("cache", IsRequired = false, DefaultValue = (SyncFolderCache)SyncFolderCache.Private)]
+        [ConfigurationProperty("cache", IsRequired = false, DefaultValue = SyncFolderCache.Private)]
         public SyncFolderCache Cache
         {
             get { return (SyncFolderCache)this["cache"]; }

@@ -99,7 +99,7 @@ namespace Velvarel.Node
             set { this["temporaryCopyPath"] = value; }
         }
 
-        [ConfigurationProperty("fragmentTransferThreshold", IsRequired = false, DefaultValue = (int)100)]
+        [ConfigurationProperty("fragmentTransferThreshold", IsRequired = false, DefaultValue = 100)]
         public int FragmentTransferThreshold
         {
             get { return (int)this["fragmentTransferThreshold"]; }
@@ -134,14 +134,14 @@ namespace Velvarel.Node
             set { this["globalCacheQuota"] = value; }
         }
 
-        [ConfigurationProperty("datasetTotalSize", IsRequired = false, DefaultValue = (double)0.0)]
+        [ConfigurationProperty("datasetTotalSize", IsRequired = false, DefaultValue = 0.0)]
         public double DatasetTotalSize
         {
             get { return (double)this["datasetTotalSize"]; }
             set { this["datasetTotalSize"] = value; }
         }
 
-        [ConfigurationProperty("datasetRateOfChange", IsRequired = false, DefaultValue = (double)0.0)]
+        [ConfigurationProperty("datasetRateOfChange", IsRequired = false, DefaultValue = 0.0)]
         public double DatasetRateOfChange
         {
             get { return (double)this["datasetRateOfChange"]; }

@@ -156,10 +156,9 @@ namespace Velvarel.Control.Client.Pipeline.Download
                         using (var blockStream = RateLimitedStage.CreateThrottledStream(localTruncator, false))
                         {
                             var buffer = new byte[4096];
-                            Stream outputStream = blockStream;
                             FileBlockCodec.ReassembleBlock(
                                 blockJob.Format.Id, (int)blockJob.BlockSize,
-                                buffer, fragmentStreams, outputStream);
+                                buffer, fragmentStreams, blockStream);
                         }
                     }
                     else

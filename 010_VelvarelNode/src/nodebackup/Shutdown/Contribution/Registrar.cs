@@ -25,7 +25,7 @@ namespace Velvarel.Storage.Node.Contribution
 	internal sealed class Registrar : IDisposable
 	{
 
-		private const int RegisterInterval = (int)(15 * 60 * 1000); // 15 minutes
+		private const int RegisterInterval = 15 * 60 * 1000; // 15 minutes
 
 		private readonly Statistics stats = new Statistics();
 

@@ -1029,15 +1029,13 @@ namespace Velvarel.Node.Configuration
         private Node PerformCreateNode(Node nodeToCreate)
         {
             log.InfoFormat("Creating node {0}...", nodeToCreate.Id);
-            var result = CloudClient.EndCreateNode(CloudClient.BeginCreateNode(nodeToCreate, null, null));
-            return result;
+            return CloudClient.EndCreateNode(CloudClient.BeginCreateNode(nodeToCreate, null, null));
         }
 
         private Node PerformUpdateNode(Node nodeToUpdate)
         {
             log.InfoFormat("Updating node {0}...", nodeToUpdate.Id);
-            var result = CloudClient.EndUpdateNode(CloudClient.BeginUpdateNode(nodeToUpdate, null, null));
-            return result;
+            return CloudClient.EndUpdateNode(CloudClient.BeginUpdateNode(nodeToUpdate, null, null));
         }
 
         private Node PerformRestoreNode(Node nodeToRestore)
