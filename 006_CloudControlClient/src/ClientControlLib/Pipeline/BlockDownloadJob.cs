@@ -110,7 +110,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
             Events.OnBlockStarting(this.ToBlockItemEventArgs());
 
             //overrides for legacy blocks
-            if (Format.Id == 1 && Hash != null)
+            if (Format.Id == BlockFormat.LegacyEncryption && Hash != null)
             {
                 if (Hash.Length != 32)
                 {
@@ -140,7 +140,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
 
             //get hash ids for all data fragments
             var hashIds = blockRecord.Fragments.ToDictionary(r => r.Key, r => r.Value.Hash);
-            var overlayId = Format.Id == 1
+            var overlayId = Format.Id == BlockFormat.LegacyEncryption
                                        ? new OverlayId(Format.DeriveBlockId(hashIds, BlockSize))
                                        : OverlayId.MinValue;
 

@@ -153,8 +153,8 @@ namespace Velvarel.Node.Api
 			{
 				if (syncSettings.BusinessHoursBandwidth == 0)
 				{
-					var maxBandwidth = (int) (node.UploadBandwidthCapacity*0.8);
-					var desiredBandwidth = Math.Max((int)Math.Round(node.UploadBandwidthCapacity * 0.5), 768);
+					var maxBandwidth = (int) (node.UploadBandwidthCapacity*SyncSettings.CapacityThrottleBuffer);
+					var desiredBandwidth = Math.Max((int)Math.Round(node.UploadBandwidthCapacity * SyncSettings.UploadCapacityThrottleDefaultBuffer), 768);
 					syncSettings.BusinessHoursBandwidth = Math.Min(desiredBandwidth, maxBandwidth);
 				}
 
@@ -162,7 +162,7 @@ namespace Velvarel.Node.Api
 			}
 			set
 			{
-				var maxBandwidth = (int)(node.UploadBandwidthCapacity * 0.8);
+				var maxBandwidth = (int)(node.UploadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
 				var desiredBandwidth = Math.Min(value, maxBandwidth);
 				syncSettings.BusinessHoursBandwidth = desiredBandwidth;
 			}
@@ -174,8 +174,8 @@ namespace Velvarel.Node.Api
 			{
 				if (syncSettings.BusinessHoursDownloadBandwidth == 0)
 				{
-					var maxBandwidth = (int)(node.DownloadBandwidthCapacity * 0.8);
-					var desiredBandwidth = Math.Max((int)Math.Round(node.DownloadBandwidthCapacity * 0.2), 768);
+					var maxBandwidth = (int)(node.DownloadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
+					var desiredBandwidth = Math.Max((int)Math.Round(node.DownloadBandwidthCapacity * SyncSettings.DownloadCapacityThrottleDefaultBuffer), 768);
 					syncSettings.BusinessHoursDownloadBandwidth = Math.Min(desiredBandwidth, maxBandwidth);
 				}
 
@@ -183,7 +183,7 @@ namespace Velvarel.Node.Api
 			}
 			set
 			{
-				var maxBandwidth = (int)(node.DownloadBandwidthCapacity * 0.8);
+				var maxBandwidth = (int)(node.DownloadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
 				var desiredBandwidth = Math.Min(value, maxBandwidth);
 				syncSettings.BusinessHoursDownloadBandwidth = desiredBandwidth;
 			}
@@ -195,7 +195,7 @@ namespace Velvarel.Node.Api
 			{
 				if (syncSettings.OffHoursBandwidth == 0)
 				{
-					var maxBandwidth = (int)(node.UploadBandwidthCapacity * 0.8);
+					var maxBandwidth = (int)(node.UploadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
 					var desiredBandwidth = Math.Max(maxBandwidth, 768);
 					syncSettings.OffHoursBandwidth = Math.Min(desiredBandwidth, maxBandwidth);
 				}
@@ -204,7 +204,7 @@ namespace Velvarel.Node.Api
 			}
 			set
 			{
-				var maxBandwidth = (int)(node.UploadBandwidthCapacity * 0.8);
+				var maxBandwidth = (int)(node.UploadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
 				var desiredBandwidth = Math.Min(value, maxBandwidth);
 				syncSettings.OffHoursBandwidth = desiredBandwidth;
 			}
@@ -216,7 +216,7 @@ namespace Velvarel.Node.Api
 			{
 				if (syncSettings.OffHoursDownloadBandwidth == 0)
 				{
-					var maxBandwidth = (int)(node.DownloadBandwidthCapacity * 0.8);
+					var maxBandwidth = (int)(node.DownloadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
 					var desiredBandwidth = Math.Max(maxBandwidth, 768);
 					syncSettings.OffHoursDownloadBandwidth = Math.Min(desiredBandwidth, maxBandwidth);
 				}
@@ -225,7 +225,7 @@ namespace Velvarel.Node.Api
 			}
 			set
 			{
-				var maxBandwidth = (int)(node.DownloadBandwidthCapacity * 0.8);
+				var maxBandwidth = (int)(node.DownloadBandwidthCapacity * SyncSettings.CapacityThrottleBuffer);
 				var desiredBandwidth = Math.Min(value, maxBandwidth);
 				syncSettings.OffHoursDownloadBandwidth = desiredBandwidth;
 			}

@@ -495,8 +495,8 @@ namespace Velvarel.Node.Configuration
 
             long effectiveFreeSpace = this.GetEffectiveFreeSpace();
 
-            long numPledgeTicks = effectiveFreeSpace / (this.Model.PledgeTickInterval * 1073741824L);
-            long storageQuota = numPledgeTicks * this.Model.PledgeTickInterval * 1073741824L;
+            long numPledgeTicks = effectiveFreeSpace / (this.Model.PledgeTickInterval * Application.Constants.BytesPerGiB);
+            long storageQuota = numPledgeTicks * this.Model.PledgeTickInterval * Application.Constants.BytesPerGiB;
 
             if (storageQuota < this.Model.SelectedStorageQuota)
             {

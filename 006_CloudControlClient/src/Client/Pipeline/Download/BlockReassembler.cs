@@ -175,7 +175,7 @@ namespace Velvarel.Control.Client.Pipeline.Download
 
                         // verify hash.
                         var outputHash = Async<byte[]>.EndExecute(outer.DequeueAsyncResult());
-                        if (blockJob.Format.Id == 1)
+                        if (blockJob.Format.Id == Model.BlockFormat.LegacyEncryption)
                         {
                             // interior blocks don't encrypt the hash, and the key we need to compare
                             // against has been overwritten with the encrypted hash, by AesStreamOutput.transformAesToSha.

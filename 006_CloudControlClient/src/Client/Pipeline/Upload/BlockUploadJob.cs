@@ -131,7 +131,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                 // When format is AES, the file-level key is the block key (backwards-compatible feature)
                 // When format is *AES_V2, the block-level key is provided through the legacyEncryptionKey, and the
                 // file-level encryption key is what the block key was encrypted with
-                if (Format.Id == 1)
+                if (Format.Id == BlockFormat.LegacyEncryption)
                 {
                     if (legacyEncryptionKey == null)
                         throw new ArgumentException("Legacy encryption key is not available");
@@ -183,7 +183,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                 this.legacyEncryptionKey = legacyEncryptionKey;
                 RedundantBlockSize = this.Format.CountTotalFragments(BlockSize) * this.Format.GetFragmentSize(this.BlockSize);
 
-                if (Log.IsDebugEnabled && format.Id == 1)
+                if (Log.IsDebugEnabled && format.Id == BlockFormat.LegacyEncryption)
                     Log.Debug("using legacy block key");
             }
         }

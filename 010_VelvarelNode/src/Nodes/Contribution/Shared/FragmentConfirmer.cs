@@ -25,8 +25,8 @@ namespace Velvarel.Storage.Node.Contribution
         private static readonly TimeSpan InitialRetryInterval = TimeSpan.FromSeconds(1);
         private static readonly ILog Log = LogManager.GetLogger(typeof(FragmentConfirmer));
         private static readonly Random Random = new Random();
-        private static uint batchSizeLimit = 1000;
-        private static TimeSpan backoffLimit = TimeSpan.FromSeconds(3600);
+        private static uint batchSizeLimit = (uint)ThrottleConstants.ConfirmBatchSizeLimit;
+        private static TimeSpan backoffLimit = TimeSpan.FromSeconds(ThrottleConstants.ConfirmBackoffLimit);
 
         private const int RetryLimit = 5;
 
@@ -57,7 +57,7 @@ namespace Velvarel.Storage.Node.Contribution
                 }
                 else
                 {
-                    batchSizeLimit = 1000;
+                    batchSizeLimit = (uint)ThrottleConstants.ConfirmBatchSizeLimit;
                 }
             }
         }
@@ -67,7 +67,7 @@ namespace Velvarel.Storage.Node.Contribution
             private get { return backoffLimit; }
             set
             {
-                backoffLimit = value.TotalSeconds > 1 ? value : TimeSpan.FromSeconds(3600);
+                backoffLimit = value.TotalSeconds > 1 ? value : TimeSpan.FromSeconds(ThrottleConstants.ConfirmBackoffLimit);
             }
         }
 

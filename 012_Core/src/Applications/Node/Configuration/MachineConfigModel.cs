@@ -139,7 +139,7 @@ namespace Velvarel.Node.Configuration
                 {
                     var quota = org.MaxFreeStorageWhenContributing + ((ulong)org.StorageCreditsReceived * org.StoragePerCreditWhenContributing);
                     DatasetSizeFreeQuota = (long)quota;
-                    if ((DatasetSizeFreeQuota / 1073741824L) % 5 != 0)
+                    if ((DatasetSizeFreeQuota / Constants.BytesPerGiB) % 5 != 0)
                     {
                         // Enable 1 GB pledge level for non-standard free tier customers.
                         PledgeTickInterval = 1;

@@ -133,7 +133,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                 }
             }
 
-            if (recoveryResponse.Format == 1)
+            if (recoveryResponse.Format == BlockFormat.LegacyEncryption)
             {
                 Async.Execute(x => SetLegacyEncryptionKey(x, sourceStream, blockJob, recoveryResponse.Format), outer.Callback);
             }
@@ -175,7 +175,7 @@ namespace Velvarel.Control.Client.Pipeline.Upload
                                  blockJob.BlockNumber, Util.GetSizeString(blockJob.BlockSize), recoveryJob.Id.FilePath, stopWatch.ElapsedMilliseconds,
                                  Util.ToMegaBitsPerSecond(stopWatch.ElapsedMilliseconds, blockJob.BlockSize));
 
-            nextEvents.Add(blockJob.FragmentGenerationSucceeded(generationResult.FragmentHashes, blockJob.Format.Id == 1 ? blockJob.CryptoKey: generationResult.BlockHash));
+            nextEvents.Add(blockJob.FragmentGenerationSucceeded(generationResult.FragmentHashes, blockJob.Format.Id == BlockFormat.LegacyEncryption ? blockJob.CryptoKey: generationResult.BlockHash));
             if (recoveryResponse != null)
                 nextEvents.Add(blockJob.InitiatedBlockUpload(recoveryResponse.BlockId, recoveryResponse.BlockCommitToken, new UploadTargetSet(recoveryResponse.Targets, recoveryResponse.FragmentPositions.Count)));
         }

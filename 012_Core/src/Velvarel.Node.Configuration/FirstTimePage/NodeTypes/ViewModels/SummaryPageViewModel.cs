@@ -66,8 +66,8 @@ namespace Velvarel.Node.Configuration
 		{
 			// Make sure the selected quota will allow for at least one full tick.
 			long freeSpace = GetEffectiveFreeSpace ();
-			long maxTickMultiple = freeSpace / (Model.PledgeTickInterval * 1073741824L);
-			long maxMultipleSpace = maxTickMultiple * Model.PledgeTickInterval * 1073741824L;
+			long maxTickMultiple = freeSpace / (Model.PledgeTickInterval * Constants.BytesPerGiB);
+			long maxMultipleSpace = maxTickMultiple * Model.PledgeTickInterval * Constants.BytesPerGiB;
 			if (maxMultipleSpace < Model.SelectedStorageQuota)
 				Model.SelectedStorageQuota = maxMultipleSpace;
 

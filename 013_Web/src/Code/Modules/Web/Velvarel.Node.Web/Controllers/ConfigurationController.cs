@@ -363,7 +363,7 @@ namespace Velvarel.Node.Web.Controllers
 
             networkModel.SaveToNode(this.Node);
 
-            this.Node.ContributionService.ContributionQuota = networkModel.CommittedStorageQuota * 1073741824L;
+            this.Node.ContributionService.ContributionQuota = networkModel.CommittedStorageQuota * Constants.BytesPerGiB;
             IsContributionPledgeRequired = false;
 
             this.Session["NodeData"] = this.Node.GetNodeData();
@@ -399,7 +399,7 @@ namespace Velvarel.Node.Web.Controllers
         [NoCache]
         public JsonResult ExcessStorage(string contribPath)
         {
-            return Json(MasterViewModel.GetExcessStorage(contribPath) / 1073741824L);
+            return Json(MasterViewModel.GetExcessStorage(contribPath) / Constants.BytesPerGiB);
         }
 
         [NoCache]
