@@ -273,6 +273,19 @@ namespace Velvarel.Tests
         }
 
         [Fact]
+        public void RecoveryOfABlockWithNoSourceForAnyFragmentCompletesWithItsFailure()
+        {
+            var cloud = new FakeCloud();
+            var client = new VelvarelClient(cloud.Client, new VelvarelClientSettings { CachePath = Path.Combine(root, ".cache") });
+            var completion = new Velvarel.Core.Asynchronous.AsyncResult(null);
+            var job = new BlockRecoveryJob(cloud.Client, client.UploadFileCache, VelvarelClient.StageManager, () => false, client, completion);
+
+            job.RecoveryInitSucceeded(new BlockRecoveryResponse { BlockId = 9, Size = 64, Format = 2, Fragments = new Dictionary<byte, Fragment>() });
+
+            Assert.Throws<ApplicationException>(() => completion.EndInvoke());
+        }
+
+        [Fact]
         public void BcheckTaskFetchesTheFragmentAndReports()
         {
             var cloud = new FakeCloud();

@@ -298,8 +298,8 @@ namespace Velvarel.Control.Client.Pipeline
                 }
                 else if (blockDownloadJob.CurrentState == BlockDownloadJob.State.Failed)
                 {
-                    this.SetState(State.Failed);
                     this.Failure = new ApplicationException("Block recovery failed during download initialization");
+                    this.SetState(State.Failed);
                     return null;
                 }
             }

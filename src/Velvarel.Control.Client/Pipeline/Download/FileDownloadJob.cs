@@ -113,8 +113,8 @@ namespace Velvarel.Control.Client.Pipeline.Download
                 }
 
                 Log.WarnFormat("download file [{0}]: no missing blocks can make progress.", ShortName);
-                SetState(State.Failed);
                 Failure = new BlocksUnavailableException(ShortName, failedBlocks.Keys.Count, cancelledBlocks.Keys.Count);
+                SetState(State.Failed);
             }
         }
 
