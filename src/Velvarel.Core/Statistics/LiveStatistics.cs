@@ -124,7 +124,7 @@ namespace Velvarel.Core.Statistics
         /// <summary>
         /// Resets all of the values to 0.
         /// </summary>
-        public void Reset()
+        public virtual void Reset()
         {
             lock (Guard)
             {

@@ -28,6 +28,15 @@ namespace Velvarel.Core.Statistics
             }
         }
 
+        public override void Reset()
+        {
+            lock (Guard)
+            {
+                base.Reset();
+                samples.Clear();
+            }
+        }
+
         public double Percentile(double percentile)
         {
             lock (Guard)
