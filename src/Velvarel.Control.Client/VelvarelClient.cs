@@ -605,7 +605,14 @@ namespace Velvarel.Control.Client
             var response = this.cloudClient.EndSearchItems(this.cloudClient.BeginSearchItems(folderId, relativePath, query, 1, 100, null, null));
             if (response != null && response.Entry != null)
             {
-                return response.Entry;
+                var items = new List<ItemMetadata>(response.Entry);
+                while (response.Entry.Count > 0 && items.Count < response.TotalResults)
+                {
+                    response = this.cloudClient.EndSearchItems(this.cloudClient.BeginSearchItems(folderId, relativePath, query, items.Count + 1, 100, null, null));
+                    items.AddRange(response.Entry);
+                }
+
+                return items;
             }
 
             return null;

@@ -20,13 +20,14 @@ namespace Velvarel.Tests
 
         private readonly string root = Path.Combine(Path.GetTempPath(), "sync-" + Guid.NewGuid().ToString("N"));
         private readonly FakeCloud cloud = new FakeCloud();
+        private readonly VelvarelClient client;
         private readonly LocalProvider local;
         private readonly SyncEngine engine;
 
         public SyncEngineTests()
         {
             Directory.CreateDirectory(root);
-            var client = new VelvarelClient(cloud.Client, new VelvarelClientSettings { CachePath = Path.Combine(root, ".cache") });
+            client = new VelvarelClient(cloud.Client, new VelvarelClientSettings { CachePath = Path.Combine(root, ".cache") });
             local = new LocalProvider(root, "tester", false, new ExclusionSet(root));
             engine = new SyncEngine(local, new CloudProvider(client, FolderId), ConflictResolutionPolicy.RenameTargetFiles);
         }
@@ -37,7 +38,7 @@ namespace Velvarel.Tests
             Directory.Delete(root, true);
         }
 
-        // Cloud control keeping one sync folder in memory, answering the sync calls the cloud provider makes.
+        // Cloud control keeping one sync folder in memory, answering the sync calls the cloud provider makes and searches.
         private sealed class FakeCloud : RealProxy
         {
             public readonly SyncSummary Knowledge = new SyncSummary();
@@ -118,6 +119,9 @@ namespace Velvarel.Tests
                             }
 
                             return Save((string)args[1], true, true, (ItemSyncInfo)args[3]);
+                        case "SearchItems":
+                            var page = Items.Values.Skip((int)args[3] - 1).Take((int)args[4]).ToList();
+                            return new GenericRestResponse<IList<ItemMetadata>> { Entry = page, TotalResults = Items.Count };
                         default:
                             throw new NotSupportedException(name);
                     }
@@ -207,6 +211,29 @@ namespace Velvarel.Tests
             Assert.Equal(SyncTerminationReason.None, engine.Synchronize(SyncDirection.Download));
 
             Assert.True(Directory.Exists(Path.Combine(root, "c")));
+        }
+
+        [Fact]
+        public void ADownloadWithNoSourceForAnyFragmentStopsWithItsFailure()
+        {
+            AddOtherNodesItem(false);
+            cloud.Items["c"].Blocks.Add(new FileBlock { BlockId = 9, Size = 1, Format = 2, Fragments = new Dictionary<byte, Fragment>() });
+            FileItemEventArgs stopped = null;
+            client.FileStopped += (o, e) => stopped = e;
+
+            Assert.ThrowsAny<Exception>(() => client.DownloadFile(new Folder { Id = FolderId }, "c", Path.Combine(root, "c")));
+            Assert.Contains("blocks unavailable", stopped.Failure.Message);
+        }
+
+        [Fact]
+        public void SearchReturnsEveryMatchNotOnlyTheFirstPage()
+        {
+            for (int i = 0; i < 150; i++)
+            {
+                cloud.Items["f" + i] = new ItemMetadata { RelativePath = "f" + i };
+            }
+
+            Assert.Equal(150, client.SearchItems(FolderId, "/", null).Count);
         }
 
         // "c", made by another node
